@@ -1,0 +1,3 @@
+namespace ValvoVia.Services;
+
+public sealed record WindowsPrinterDriverInfo(string Name, string Environment);

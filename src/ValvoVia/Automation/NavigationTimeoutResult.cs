@@ -1,0 +1,8 @@
+namespace ValvoVia.Automation;
+
+public enum NavigationWaitOutcome
+{
+    Found,
+    NavigationFailed,
+    Timeout,
+}

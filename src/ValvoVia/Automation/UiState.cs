@@ -1,0 +1,3 @@
+namespace ValvoVia.Automation;
+
+public sealed record UiOptionState(string Value, string Text, bool Selected);

@@ -1,0 +1,5 @@
+namespace ValvoVia.Services;
+
+public sealed record AddressBookReadResult(
+    IReadOnlyList<IReadOnlyList<string>> Rows,
+    string Profile);

@@ -1,0 +1,8 @@
+namespace ValvoVia.Services;
+
+public enum DesktopShortcutResult
+{
+    Created,
+    AlreadyExists,
+    DifferentTarget,
+}
