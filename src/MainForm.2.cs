@@ -13,8 +13,6 @@ namespace ValvoVia;
 
 public sealed partial class MainForm : Form
 {
-    private readonly AppSettings _saved;
-
     private static readonly TimeSpan AutoHideDelay = TimeSpan.FromMilliseconds(2000);
 
     private static readonly Color CardGray = Color.FromArgb(100, 110, 124);

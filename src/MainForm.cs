@@ -269,7 +269,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        ShowBatchProgress();
+        ShowBatchProgress([]);
         _oneClickBusy = true;
         _oneClickButton.Text = "설치 진행 중...";
         UpdateActionLock();
@@ -455,7 +455,7 @@ public sealed partial class MainForm : Form
         UpdateActionLock();
         try
         {
-            await StartServerAsync(allowRepair: true);
+            await StartServerAsync(interactive: true);
         }
         catch (Exception ex)
         {

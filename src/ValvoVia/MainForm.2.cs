@@ -4,7 +4,7 @@ using System.Text.Json;
 using ValvoVia.Automation;
 using ValvoVia.Models;
 using ValvoVia.Services;
-using ValvoVia.Utils;
+using ValvoVia.Utilities;
 using Microsoft.Web.WebView2.Core;
 
 namespace ValvoVia;
@@ -135,11 +135,11 @@ public sealed partial class MainForm : Form
             var allSucceeded = succeeded == total;
             bool attention = warningDelta > 0 || _warningLogCount != espWarningMark || FirewallNeedsAttention;
             outcome = allSucceeded && !attention
-                ? InstallOutcome.Complete
+                ? InstallOutcome.Success
                 : results.Any(r => r.PrinterOk == true || r.ScanOk == true) || attention
-                    ? InstallOutcome.PartialComplete
+                    ? InstallOutcome.Warning
                     : InstallOutcome.Failure;
-            if (outcome == InstallOutcome.Complete)
+            if (outcome == InstallOutcome.Success)
             {
                 AppendLog("✓ 설치 완료");
             }
@@ -635,7 +635,7 @@ public sealed partial class MainForm : Form
             result = await uploader.UploadAsync(path, meta, secrets, CancellationToken.None);
         }
 
-        if (result.Outcome == DiagnosticsUploadOutcome.Success)
+        if (result.Outcome == DiagnosticsUploadOutcome.Uploaded)
         {
             AppendLog("✓ 진단 자료 서버 전송 완료" + (result.ServerId is null ? "" : " (" + result.ServerId + ")"));
             return;

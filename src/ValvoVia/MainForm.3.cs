@@ -9,8 +9,6 @@ namespace ValvoVia;
 /// <summary>대성OA Canon Connect 메인 창. Canon 백그라운드 등록·진단 흐름을 조율한다.</summary>
 public sealed partial class MainForm : Form
 {
-    private sealed record StepOutcome(bool Ok, string Text);
-
     /// <summary>일괄 진단의 장비 1대 결과. AllOk = 프린터와 스캔 중 실패한 항목이 없음.</summary>
     private sealed record BatchDeviceResult(string Ip, string Model, string PrinterName,
         bool? PrinterOk, string PrinterText, bool? ScanOk, string ScanText)
@@ -22,9 +20,9 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>Remote UI 주소록에 WebDAV 스캔 대상을 등록한다.</summary>
-    private async Task<StepOutcome> RunCanonRemoteUiAsync(string? copierIp = null)
+    private async Task<StepOutcome> RegisterAddressBookCoreAsync(string? copierIp = null)
     {
-        if (!TryReadCanonInputs(requireDhcpRange: true, out var remote, out var error, copierIp)
+        if (!TryReadCanonInputs(requireRegistration: true, out var remote, out var error, copierIp)
             || !TryReadSettings(out var settings, out error))
         {
             AppendLog("오류: " + error);
@@ -100,7 +98,7 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>사용자 닫기는 트레이로 숨기고, 그 밖의 종료는 서버를 멈추고 정리한 뒤 창을 닫는다.</summary>
-    private async void OnFormClosing(object? sender, FormClosingEventArgs e)
+    private async void OnFormClosingAsync(object? sender, FormClosingEventArgs e)
     {
         if (_allowClose) return;
 

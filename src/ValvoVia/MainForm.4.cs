@@ -6,7 +6,7 @@ namespace ValvoVia;
 
 public sealed partial class MainForm : Form
 {
-    private async Task StartAsync(bool interactive)
+    private async Task StartServerAsync(bool interactive)
     {
         if (!TryReadSettings(out var settings, out var error))
         {
@@ -85,7 +85,7 @@ public sealed partial class MainForm : Form
             }
 
             AppendLog(settings.UseHttps ? "Windows 방화벽 확인" : $"방화벽 {settings.Port} 포트 확인");
-            var firewall = await Task.Run(() => FirewallInspector.EnsureRule(settings.Port), ct).ConfigureAwait(true);
+            var firewall = await Task.Run(() => FirewallManager.EnsureInboundTcpRule(settings.Port), ct).ConfigureAwait(true);
             if (_isClosing)
             {
                 serverCertificate?.Dispose();

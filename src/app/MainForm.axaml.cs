@@ -168,7 +168,7 @@ public sealed partial class MainForm : Form
         _tray = new TrayController(_appIcon);
         _tray.OpenRequested += (_, _) => ShowMainWindow();
         _tray.OpenFolderRequested += (_, _) => OpenScanFolder();
-        _tray.RestartRequested += async (_, _) => await RestartServerAsync(startNow: true);
+        _tray.RestartRequested += async (_, _) => await RestartServerAsync(notify: true);
         _tray.ExitRequested += (_, _) => RequestExit();
 
         BuildUi(initial);

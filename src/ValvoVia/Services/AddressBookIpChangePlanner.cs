@@ -127,7 +127,6 @@ public static class AddressBookIpChangePlanner
 
     static bool IsOpen(PendingAddressBookUpdate u) =>
         u.Status is PendingAddressBookUpdateStatus.Pending
-            or PendingAddressBookUpdateStatus.InProgress
             or PendingAddressBookUpdateStatus.Skipped;
 
     static bool IsActionable(PendingAddressBookUpdate u) =>
@@ -182,4 +181,27 @@ public static class AddressBookIpChangePlanner
 
         return result;
     }
+}
+
+/// <summary>
+/// <see cref="AddressBookIpChangePlanner.Plan"/>의 결과.
+/// </summary>
+/// <param name="Pending">새 PC IP로 자동수정할 후보.</param>
+/// <param name="Held">다른 네트워크·URL 해석 불가로 보류한 후보.</param>
+/// <param name="OldPcIps">등록 당시의 (바뀌기 전) PC IP.</param>
+/// <param name="Added">새로 추가한 갱신 저장 수.</param>
+/// <param name="Removed">해소해 지운 갱신 저장 수.</param>
+/// <param name="ChangedRecords">PC IP가 달라진 등록 수.</param>
+/// <param name="Updates">저장할 전체 갱신 목록.</param>
+public sealed record AddressBookIpChangePlan(
+    IReadOnlyList<PendingAddressBookUpdate> Pending,
+    IReadOnlyList<PendingAddressBookUpdate> Held,
+    IReadOnlyList<string> OldPcIps,
+    int Added,
+    int Removed,
+    int ChangedRecords,
+    List<PendingAddressBookUpdate> Updates)
+{
+    /// <summary>같은 IP 변경으로 이미 실패해 사용자 확인이 필요한 저장.</summary>
+    public IReadOnlyList<PendingAddressBookUpdate> NeedsReview { get; init; } = [];
 }

@@ -116,7 +116,7 @@ public static class CertificateManager
         var pfx = temporary.Export(X509ContentType.Pfx, string.Empty);
         try
         {
-            return new X509Certificate2(pfx, string.Empty, KeyFlags()) { FriendlyName = FriendlyName };
+            return LoadWithKey(pfx);
         }
         finally
         {
@@ -129,12 +129,20 @@ public static class CertificateManager
         var pfx = source.Export(X509ContentType.Pfx, string.Empty);
         try
         {
-            return new X509Certificate2(pfx, string.Empty, KeyFlags()) { FriendlyName = FriendlyName };
+            return LoadWithKey(pfx);
         }
         finally
         {
             CryptographicOperations.ZeroMemory(pfx);
         }
+    }
+
+    private static X509Certificate2 LoadWithKey(byte[] pfx)
+    {
+        var certificate = new X509Certificate2(pfx, string.Empty, KeyFlags());
+        // FriendlyName은 Windows 인증서 저장소에서만 설정할 수 있다(Unix에서는 지문 기록으로 찾는다).
+        if (OperatingSystem.IsWindows()) certificate.FriendlyName = FriendlyName;
+        return certificate;
     }
 
     private static X509Certificate2? FindExisting(X509Store store, string? thumbprint)
@@ -234,4 +242,20 @@ public static class CertificateManager
         public string[]? IpAddresses { get; set; }
         public DateTime NotAfter { get; set; }
     }
+}
+
+/// <summary><see cref="CertificateManager.Prepare"/>의 결과 — HTTPS 인증서와 준비 경위.</summary>
+public sealed class CertificatePreparation
+{
+    /// <summary>개인 키가 있는 자체 서명 인증서.</summary>
+    public required X509Certificate2 Certificate { get; init; }
+
+    /// <summary>이번에 새로 만든 인증서인지.</summary>
+    public bool CreatedNew { get; init; }
+
+    /// <summary>PC IP가 바뀌어 다시 만든 인증서인지.</summary>
+    public bool IpChanged { get; init; }
+
+    /// <summary>내보낸 공개 인증서(.cer) 경로.</summary>
+    public string? PublicCertificatePath { get; init; }
 }

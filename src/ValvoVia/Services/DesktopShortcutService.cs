@@ -28,8 +28,8 @@ public static class DesktopShortcutService
                 finally { Marshal.FinalReleaseComObject(existing); }
 
                 return string.Equals(Normalize(existingTarget), normalizedFolder, StringComparison.OrdinalIgnoreCase)
-                    ? DesktopShortcutResult.AlreadyCorrect
-                    : DesktopShortcutResult.DifferentDestination;
+                    ? DesktopShortcutResult.AlreadyExists
+                    : DesktopShortcutResult.DifferentTarget;
             }
 
             dynamic shortcut = shell.CreateShortcut(shortcutPath);

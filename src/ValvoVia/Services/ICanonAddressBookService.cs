@@ -7,7 +7,7 @@ public enum AddressBookEntryCheck
     SlotNameMismatch,
     DuplicateName,
     NameAtOtherSlot,
-    SlotNotFound,
+    NotFound,
     UrlMismatch,
     Unreadable,
 }
@@ -15,7 +15,7 @@ public enum AddressBookEntryCheck
 public enum AddressBookMatchKind
 {
     NoMatch,
-    SameUrl,
+    ExactUrl,
     DifferentUrl,
     Multiple,
     Unreadable,

@@ -40,7 +40,7 @@ public sealed class PendingAddressBookVerifier
     /// 검증이 필요한 후보만 고른다. 이미 검증된 항목은 제외한다.
     /// </summary>
     public static bool NeedsVerification(PendingAddressBookUpdate item) =>
-        item.Status == PendingAddressBookUpdateStatus.AddressBookCheckPending && item.VerifiedAt is null;
+        item.Status == PendingAddressBookUpdateStatus.Pending && item.VerifiedAt is null;
 
     /// <summary>
     /// 검증 대상을 한 대씩 순서대로 — 동시에 여러 대를 호출하지 않는다.

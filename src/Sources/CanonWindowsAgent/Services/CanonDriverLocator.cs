@@ -244,3 +244,20 @@ public static class CanonDriverLocator
         return value.Length >= 2 && value[0] == '"' && value[^1] == '"' ? value[1..^1] : value;
     }
 }
+
+/// <summary>동봉 INF에서 읽은 설치 검증 항목.</summary>
+public sealed record CanonInfPackage(
+    string InfPath,
+    string Class,
+    IReadOnlyList<string> DriverNames,
+    bool SupportsX64,
+    DateTime? DriverDate,
+    Version? DriverVersion,
+    IReadOnlyList<string> MissingFiles)
+{
+    /// <summary>DriverVer 표시 문자열(날짜, 버전).</summary>
+    public string DriverVerText =>
+        DriverDate is null && DriverVersion is null
+            ? "DriverVer 확인 불가"
+            : $"DriverVer {DriverDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "-"}, {DriverVersion?.ToString() ?? "-"}";
+}

@@ -276,7 +276,7 @@ namespace ValvoVia
         {
             try
             {
-                string text = BuildAddressBookText(includePassword: false);   // ★ [보안] 클립보드에는 비밀번호 제외
+                string text = BuildAddressBookText(maskPassword: true);   // ★ [보안] 클립보드에는 비밀번호 제외
                 Clipboard.SetText(text);
                 AppendLog("주소록 정보를 복사했습니다.");
             }

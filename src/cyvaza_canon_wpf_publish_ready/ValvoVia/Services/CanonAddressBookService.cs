@@ -414,7 +414,7 @@ public sealed class CanonAddressBookService
             return true;
         }
         await _browser.SelectAsync(CanonRemoteUiSelectors.PageSelect,
-            new UiOption($"원터치 목록 페이지 '{page.Text}'", page.Value), ct);
+            new UiOption($"원터치 목록 페이지 '{page.Text}'", page.Value, page.Text), ct);
         // 이동 후 행 번호로 도착한 페이지를 확인한다.
         await _browser.ClickAndWaitAsync(CanonRemoteUiSelectors.PageApplyButton, CanonRemoteUiSelectors.SlotRow,
             CanonRemoteUiService.PageTimeout, ct);
@@ -940,6 +940,7 @@ public sealed class CanonAddressBookService
             throw new CanonAutomationException("'비밀번호 변경' 체크박스가 선택되지 않아 저장하지 않았습니다.");
         }
         _log("비밀번호 변경 체크박스 선택 확인 (checked=true)");
+        await _browser.SyncPasswordChangeHiddenFlagsAsync(ct);
     }
 
     private async Task<bool> SaveAsync(CanonAddressBookEntry entry, CancellationToken ct)
