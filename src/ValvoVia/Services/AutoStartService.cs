@@ -54,7 +54,7 @@ public static class AutoStartService
     private static async Task<AutoStartTaskInfo?> QueryAsync(CancellationToken ct)
     {
         var result = await ProcessRunner.RunAsync(Schtasks, ["/Query", "/TN", TaskName, "/XML"], SchtasksTimeout, ct);
-        return result.ExitCode == 0 ? ParseTaskXml(result.Output) : null;
+        return result.ExitCode == 0 && result.Output.Trim().Length > 0 ? ParseTaskXml(result.Output) : null;
     }
 
     /// <summary>schtasks /XML 출력에서 자동 시작 판정에 쓰는 값만 읽는다.</summary>

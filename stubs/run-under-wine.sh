@@ -1,0 +1,96 @@
+#!/usr/bin/env bash
+# Starts ValvoVia here: Wine (from Debian) stands in for Windows, the host. Everything runs inside a network
+# namespace of its own (PC 10.77.0.10/24, copier stand-ins 10.77.0.35/24, ...), because the program scans its
+# subnet. The copier stand-ins run natively inside it, then ValvoVia.exe (win-x64) runs under Wine inside it.
+#
+#   stubs/run-under-wine.sh [ValvoVia arguments]     start everything, run the program, clean up when it exits
+#   stubs/run-under-wine.sh --attach [arguments]      start ValvoVia.exe once more in the running namespace
+#   stubs/run-under-wine.sh --exec COMMAND [...]      run a command inside the running namespace (DISPLAY set)
+#
+# Settings (environment): VALVOVIA_RUN_DIR (default /tmp/valvovia-wine), VALVOVIA_COPIERS (default
+# "10.77.0.35=iR-ADV C3530"; more copiers separated by ';'), VALVOVIA_TIMEOUT (seconds, default 3600),
+# VALVOVIA_REG (extra .reg file imported into the prefix, e.g. install features).
+set -euo pipefail
+
+ROOT=$(cd "$(dirname "$0")/.." && pwd)
+RUN=${VALVOVIA_RUN_DIR:-/tmp/valvovia-wine}
+NS=valvovia
+PC_IP=10.77.0.10
+DISPLAY_NO=:77
+COPIERS=${VALVOVIA_COPIERS:-10.77.0.35=iR-ADV C3530}
+export WINEPREFIX=$RUN/prefix WINEDEBUG=-all DISPLAY=$DISPLAY_NO
+
+in_ns() { ip netns exec "$NS" "$@"; }
+
+case "${1:-}" in
+  --attach) shift; exec ip netns exec "$NS" timeout "${VALVOVIA_TIMEOUT:-3600}" wine "$RUN/app/ValvoVia.exe" "$@" ;;
+  --exec) shift; exec ip netns exec "$NS" "$@" ;;
+esac
+
+# A wineserver for this prefix outside the namespace would make Wine use the host's interfaces.
+for pid in $(pgrep -x wineserver || true); do
+  if tr '\0' '\n' < "/proc/$pid/environ" 2>/dev/null | grep -qx "WINEPREFIX=$WINEPREFIX"; then
+    echo "A wineserver for $WINEPREFIX is running outside the namespace (PID $pid); end it first (wineserver -k)." >&2
+    exit 1
+  fi
+done
+if ip netns list | grep -qw "$NS"; then
+  echo "The namespace $NS exists already: another run is active (use --attach), or delete it: ip netns del $NS" >&2
+  exit 1
+fi
+
+need=()
+for tool in wine:wine64 Xvfb:xvfb openbox:openbox xdotool:xdotool import:imagemagick; do
+  command -v "${tool%%:*}" >/dev/null || need+=("${tool#*:}")
+done
+[ -d /usr/share/fonts/truetype/nanum ] || need+=(fonts-nanum)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" wine iproute2 >/dev/null
+fi
+
+mkdir -p "$RUN"
+dotnet publish "$ROOT/src/ValvoVia.csproj" -c Release -r win-x64 --self-contained -o "$RUN/app" -v quiet -nologo
+dotnet build "$ROOT/stubs/CopierStandIn/CopierStandIn.csproj" -c Release -o "$RUN/copier" -v quiet -nologo
+
+PIDS=()
+cleanup() {
+  set +e
+  in_ns env WINEPREFIX="$WINEPREFIX" wineserver -k 2>/dev/null
+  for pid in "${PIDS[@]}"; do kill "$pid" 2>/dev/null; done
+  wait 2>/dev/null
+  ip netns del "$NS" 2>/dev/null
+}
+trap cleanup EXIT
+
+ip netns add "$NS"
+in_ns ip link set lo up
+in_ns ip link add veth0 type veth peer name veth1
+in_ns ip addr add "$PC_IP/24" dev veth0
+IFS=';' read -ra copier_list <<< "$COPIERS"
+for copier in "${copier_list[@]}"; do in_ns ip addr add "${copier%%=*}/24" dev veth0; done
+in_ns ip link set veth1 up
+in_ns ip link set veth0 up
+in_ns ip route add default via 10.77.0.1 dev veth0
+
+in_ns Xvfb "$DISPLAY_NO" -screen 0 1280x1000x24 -nolisten tcp >/dev/null 2>&1 & PIDS+=($!)
+sleep 1
+in_ns openbox >/dev/null 2>&1 & PIDS+=($!)
+
+for copier in "${copier_list[@]}"; do
+  ip=${copier%%=*}
+  in_ns dotnet "$RUN/copier/CopierStandIn.dll" --ip "$ip" --model "${copier#*=}" --jobs "$RUN/jobs/$ip" > "$RUN/copier-$ip.log" 2>&1 & PIDS+=($!)
+done
+
+if [ ! -f "$WINEPREFIX/system.reg" ]; then
+  in_ns wineboot -i >/dev/null 2>&1
+  cp /usr/share/wine/fonts/* "$WINEPREFIX/drive_c/windows/Fonts/" 2>/dev/null || true
+  in_ns wine reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontSubstitutes' /v 'Malgun Gothic' /t REG_SZ /d NanumGothic /f >/dev/null
+  in_ns wine reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontLink\SystemLink' /v Tahoma /t REG_MULTI_SZ /d 'NanumGothic.ttf,NanumGothic' /f >/dev/null
+  in_ns wine reg add 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\FontLink\SystemLink' /v 'Tahoma Bold' /t REG_MULTI_SZ /d 'NanumGothicBold.ttf,NanumGothic Bold' /f >/dev/null
+  in_ns wine reg delete 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\AeDebug' /v Debugger /f >/dev/null 2>&1 || true
+  cp /usr/share/fonts/truetype/nanum/NanumGothic*.ttf "$WINEPREFIX/drive_c/windows/Fonts/"
+fi
+[ -z "${VALVOVIA_REG:-}" ] || in_ns wine regedit /S "$VALVOVIA_REG"
+
+echo "ValvoVia under Wine: DISPLAY=$DISPLAY_NO, PC $PC_IP, copiers: $COPIERS (logs in $RUN)"
+in_ns timeout "${VALVOVIA_TIMEOUT:-3600}" wine "$RUN/app/ValvoVia.exe" "$@" || true
