@@ -9,7 +9,8 @@
 #
 # Settings (environment): VALVOVIA_RUN_DIR (default /tmp/valvovia-wine), VALVOVIA_COPIERS (default
 # "10.77.0.35=iR-ADV C3530"; more copiers separated by ';'), VALVOVIA_TIMEOUT (seconds, default 3600),
-# VALVOVIA_REG (extra .reg file imported into the prefix, e.g. install features).
+# VALVOVIA_REG (extra .reg file imported into the prefix, e.g. install features). Windows print management comes
+# from the PowerShell stand-in (stubs/PowerShellStandIn), put into the prefix as powershell.exe.
 set -euo pipefail
 
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
@@ -51,6 +52,8 @@ fi
 mkdir -p "$RUN"
 dotnet publish "$ROOT/src/ValvoVia.csproj" -c Release -r win-x64 --self-contained -o "$RUN/app" -v quiet -nologo
 dotnet build "$ROOT/stubs/CopierStandIn/CopierStandIn.csproj" -c Release -o "$RUN/copier" -v quiet -nologo
+dotnet publish "$ROOT/stubs/PowerShellStandIn/PowerShellStandIn.csproj" -c Release -r win-x64 --self-contained \
+  -o "$RUN/powershell" -v quiet -nologo
 
 PIDS=()
 cleanup() {
@@ -90,6 +93,8 @@ if [ ! -f "$WINEPREFIX/system.reg" ]; then
   in_ns wine reg delete 'HKLM\Software\Microsoft\Windows NT\CurrentVersion\AeDebug' /v Debugger /f >/dev/null 2>&1 || true
   cp /usr/share/fonts/truetype/nanum/NanumGothic*.ttf "$WINEPREFIX/drive_c/windows/Fonts/"
 fi
+mkdir -p "$WINEPREFIX/drive_c/windows/system32/WindowsPowerShell/v1.0"
+cp -ru "$RUN/powershell/." "$WINEPREFIX/drive_c/windows/system32/WindowsPowerShell/v1.0/"
 [ -z "${VALVOVIA_REG:-}" ] || in_ns wine regedit /S "$VALVOVIA_REG"
 
 echo "ValvoVia under Wine: DISPLAY=$DISPLAY_NO, PC $PC_IP, copiers: $COPIERS (logs in $RUN)"
