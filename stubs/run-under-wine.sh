@@ -10,13 +10,16 @@
 # Settings (environment): VALVOVIA_RUN_DIR (default /tmp/valvovia-wine), VALVOVIA_COPIERS (default
 # "10.77.0.35=iR-ADV C3530"; more copiers separated by ';'), VALVOVIA_TIMEOUT (seconds, default 3600),
 # VALVOVIA_REG (extra .reg file imported into the prefix, e.g. install features). Windows print management comes
-# from the PowerShell stand-in (stubs/PowerShellStandIn), put into the prefix as powershell.exe.
+# from the PowerShell stand-in (stubs/PowerShellStandIn), put into the prefix as powershell.exe. The diagnostics upload
+# stand-in listens on https://10.77.0.50/copier/api_canon_diagnostics.php with key ID cpk1 and the base64 key in
+# $RUN/upload-key.txt (VALVOVIA_UPLOAD_KEY / VALVOVIA_UPLOAD_KEY_ID start it with others); only the prefix trusts it.
 set -euo pipefail
 
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN=${VALVOVIA_RUN_DIR:-/tmp/valvovia-wine}
 NS=valvovia
 PC_IP=10.77.0.10
+UPLOAD_IP=10.77.0.50
 DISPLAY_NO=:77
 COPIERS=${VALVOVIA_COPIERS:-10.77.0.35=iR-ADV C3530}
 export WINEPREFIX=$RUN/prefix WINEDEBUG=-all DISPLAY=$DISPLAY_NO
@@ -52,6 +55,7 @@ fi
 mkdir -p "$RUN"
 dotnet publish "$ROOT/src/ValvoVia.csproj" -c Release -r win-x64 --self-contained -o "$RUN/app" -v quiet -nologo
 dotnet build "$ROOT/stubs/CopierStandIn/CopierStandIn.csproj" -c Release -o "$RUN/copier" -v quiet -nologo
+dotnet build "$ROOT/stubs/DiagnosticsUploadStandIn/DiagnosticsUploadStandIn.csproj" -c Release -o "$RUN/upload" -v quiet -nologo
 dotnet publish "$ROOT/stubs/PowerShellStandIn/PowerShellStandIn.csproj" -c Release -r win-x64 --self-contained \
   -o "$RUN/powershell" -v quiet -nologo
 
@@ -69,6 +73,7 @@ ip netns add "$NS"
 in_ns ip link set lo up
 in_ns ip link add veth0 type veth peer name veth1
 in_ns ip addr add "$PC_IP/24" dev veth0
+in_ns ip addr add "$UPLOAD_IP/24" dev veth0
 IFS=';' read -ra copier_list <<< "$COPIERS"
 for copier in "${copier_list[@]}"; do in_ns ip addr add "${copier%%=*}/24" dev veth0; done
 in_ns ip link set veth1 up
@@ -84,6 +89,11 @@ for copier in "${copier_list[@]}"; do
   in_ns dotnet "$RUN/copier/CopierStandIn.dll" --ip "$ip" --model "${copier#*=}" --jobs "$RUN/jobs/$ip" > "$RUN/copier-$ip.log" 2>&1 & PIDS+=($!)
 done
 
+[ -f "$RUN/upload-key.txt" ] || head -c 32 /dev/urandom | base64 > "$RUN/upload-key.txt"
+in_ns dotnet "$RUN/upload/DiagnosticsUploadStandIn.dll" --url "https://$UPLOAD_IP/copier/api_canon_diagnostics.php" \
+  --key-id "${VALVOVIA_UPLOAD_KEY_ID:-cpk1}" --key "${VALVOVIA_UPLOAD_KEY:-$(cat "$RUN/upload-key.txt")}" \
+  --store "$RUN/uploads" --cert-dir "$RUN/upload-cert" > "$RUN/upload.log" 2>&1 & PIDS+=($!)
+
 if [ ! -f "$WINEPREFIX/system.reg" ]; then
   in_ns wineboot -i >/dev/null 2>&1
   cp /usr/share/wine/fonts/* "$WINEPREFIX/drive_c/windows/Fonts/" 2>/dev/null || true
@@ -95,6 +105,8 @@ if [ ! -f "$WINEPREFIX/system.reg" ]; then
 fi
 mkdir -p "$WINEPREFIX/drive_c/windows/system32/WindowsPowerShell/v1.0"
 cp -ru "$RUN/powershell/." "$WINEPREFIX/drive_c/windows/system32/WindowsPowerShell/v1.0/"
+for _ in 1 2 3 4 5 6 7 8 9 10; do [ -f "$RUN/upload-cert/server.cer" ] && break; sleep 1; done
+in_ns wine powershell -Command "Import-Certificate -FilePath 'Z:$RUN/upload-cert/server.cer' -CertStoreLocation 'Cert:\LocalMachine\Root'" >/dev/null
 [ -z "${VALVOVIA_REG:-}" ] || in_ns wine regedit /S "$VALVOVIA_REG"
 
 echo "ValvoVia under Wine: DISPLAY=$DISPLAY_NO, PC $PC_IP, copiers: $COPIERS (logs in $RUN)"

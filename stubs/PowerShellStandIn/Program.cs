@@ -3,10 +3,12 @@
 // the script passed with -EncodedCommand (or -Command), answers the PrintManagement commands that ValvoVia sends
 // (Get-Printer / Get-PrinterPort / Get-PrinterDriver as JSON lines, Add-PrinterDriver, Add-PrinterPort, Add-Printer,
 // Remove-PrinterPort) and keeps printers, ports and drivers in print-state.json beside itself. It starts with the
-// driver 'Canon Generic Plus UFR II' for 'Windows x64'. Anything else it does not know fails with exit code 1.
+// driver 'Canon Generic Plus UFR II' for 'Windows x64'. Import-Certificate adds a certificate to a Windows store (the
+// run script trusts the upload stand-in with it). Anything else it does not know fails with exit code 1.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 
 var statePath = Path.Combine(AppContext.BaseDirectory, "print-state.json");
@@ -74,6 +76,16 @@ try
                 if (Printers().Any(p => string.Equals((string?)p!["PortName"], options["Name"], StringComparison.OrdinalIgnoreCase)))
                     throw new InvalidOperationException($"The port {options["Name"]} is in use.");
                 Ports().Remove(port);
+                break;
+            case "Import-Certificate":
+                // Used only by the run script, to make the Wine prefix trust the upload stand-in's certificate.
+                using (var store = new X509Store(StoreName.Root, options["CertStoreLocation"].Contains("LocalMachine") ? StoreLocation.LocalMachine : StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    var certificate = X509CertificateLoader.LoadCertificateFromFile(options["FilePath"]);
+                    store.Add(certificate);
+                    output.AppendLine(certificate.Thumbprint);
+                }
                 break;
             default:
                 throw new NotSupportedException("The PowerShell stand-in does not know: " + line);
