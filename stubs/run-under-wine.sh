@@ -9,7 +9,8 @@
 #
 # Settings (environment): VALVOVIA_RUN_DIR (default /tmp/valvovia-wine), VALVOVIA_COPIERS (default
 # "10.77.0.35=iR-ADV C3530"; more copiers separated by ';'), VALVOVIA_TIMEOUT (seconds, default 3600),
-# VALVOVIA_REG (extra .reg file imported into the prefix, e.g. install features). Windows print management comes
+# VALVOVIA_COPIER_ARGS (options for every copier stand-in: --legacy, --admin-user U, --admin-password P; each keeps
+# its address book in $RUN/book-IP.json), VALVOVIA_REG (extra .reg file imported into the prefix, e.g. features). Windows print management comes
 # from the PowerShell stand-in (stubs/PowerShellStandIn), put into the prefix as powershell.exe. The diagnostics upload
 # stand-in listens on https://10.77.0.50/copier/api_canon_diagnostics.php with key ID cpk1 and the base64 key in
 # $RUN/upload-key.txt (VALVOVIA_UPLOAD_KEY / VALVOVIA_UPLOAD_KEY_ID start it with others); only the prefix trusts it.
@@ -44,7 +45,7 @@ if ip netns list | grep -qw "$NS"; then
 fi
 
 need=()
-for tool in wine:wine64 Xvfb:xvfb openbox:openbox xdotool:xdotool import:imagemagick; do
+for tool in wine:wine64 Xvfb:xvfb openbox:openbox xdotool:xdotool import:imagemagick chromium:chromium; do
   command -v "${tool%%:*}" >/dev/null || need+=("${tool#*:}")
 done
 [ -d /usr/share/fonts/truetype/nanum ] || need+=(fonts-nanum)
@@ -53,7 +54,8 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 
 mkdir -p "$RUN"
-dotnet publish "$ROOT/src/ValvoVia.csproj" -c Release -r win-x64 --self-contained -o "$RUN/app" -v quiet -nologo
+dotnet publish "$ROOT/src/ValvoVia.csproj" -c Release -r win-x64 --self-contained -p:WebView2StandIn=true \
+  -o "$RUN/app" -v quiet -nologo
 dotnet build "$ROOT/stubs/CopierStandIn/CopierStandIn.csproj" -c Release -o "$RUN/copier" -v quiet -nologo
 dotnet build "$ROOT/stubs/DiagnosticsUploadStandIn/DiagnosticsUploadStandIn.csproj" -c Release -o "$RUN/upload" -v quiet -nologo
 dotnet publish "$ROOT/stubs/PowerShellStandIn/PowerShellStandIn.csproj" -c Release -r win-x64 --self-contained \
@@ -63,7 +65,9 @@ PIDS=()
 cleanup() {
   set +e
   in_ns env WINEPREFIX="$WINEPREFIX" wineserver -k 2>/dev/null
-  for pid in "${PIDS[@]}"; do kill "$pid" 2>/dev/null; done
+  for pid in "${PIDS[@]}" $(ip netns pids "$NS" 2>/dev/null); do kill "$pid" 2>/dev/null; done
+  sleep 2
+  for pid in $(ip netns pids "$NS" 2>/dev/null); do kill -9 "$pid" 2>/dev/null; done
   wait 2>/dev/null
   ip netns del "$NS" 2>/dev/null
 }
@@ -80,17 +84,24 @@ in_ns ip link set veth1 up
 in_ns ip link set veth0 up
 in_ns ip route add default via 10.77.0.1 dev veth0
 
-in_ns Xvfb "$DISPLAY_NO" -screen 0 1280x1000x24 -nolisten tcp >/dev/null 2>&1 & PIDS+=($!)
+ip netns exec "$NS" Xvfb "$DISPLAY_NO" -screen 0 1280x1000x24 -nolisten tcp >/dev/null 2>&1 & PIDS+=($!)
 sleep 1
-in_ns openbox >/dev/null 2>&1 & PIDS+=($!)
+ip netns exec "$NS" openbox >/dev/null 2>&1 & PIDS+=($!)
+
+# Headless Chromium does the rendering for the WebView2 stand-in (stubs/WebView2StandIn), over DevTools on 9222.
+ip netns exec "$NS" chromium --headless --no-sandbox --disable-gpu --disable-background-networking --disable-component-update \
+  --disable-sync --no-first-run --remote-debugging-address=127.0.0.1 --remote-debugging-port=9222 \
+  --user-data-dir="$(mktemp -d "$RUN/chromium.XXXXXX")" about:blank > "$RUN/chromium.log" 2>&1 & PIDS+=($!)
 
 for copier in "${copier_list[@]}"; do
   ip=${copier%%=*}
-  in_ns dotnet "$RUN/copier/CopierStandIn.dll" --ip "$ip" --model "${copier#*=}" --jobs "$RUN/jobs/$ip" > "$RUN/copier-$ip.log" 2>&1 & PIDS+=($!)
+  # shellcheck disable=SC2086 # VALVOVIA_COPIER_ARGS holds several options
+  ip netns exec "$NS" dotnet "$RUN/copier/CopierStandIn.dll" --ip "$ip" --model "${copier#*=}" --jobs "$RUN/jobs/$ip" \
+    --book "$RUN/book-$ip.json" ${VALVOVIA_COPIER_ARGS:-} > "$RUN/copier-$ip.log" 2>&1 & PIDS+=($!)
 done
 
 [ -f "$RUN/upload-key.txt" ] || head -c 32 /dev/urandom | base64 > "$RUN/upload-key.txt"
-in_ns dotnet "$RUN/upload/DiagnosticsUploadStandIn.dll" --url "https://$UPLOAD_IP/copier/api_canon_diagnostics.php" \
+ip netns exec "$NS" dotnet "$RUN/upload/DiagnosticsUploadStandIn.dll" --url "https://$UPLOAD_IP/copier/api_canon_diagnostics.php" \
   --key-id "${VALVOVIA_UPLOAD_KEY_ID:-cpk1}" --key "${VALVOVIA_UPLOAD_KEY:-$(cat "$RUN/upload-key.txt")}" \
   --store "$RUN/uploads" --cert-dir "$RUN/upload-cert" > "$RUN/upload.log" 2>&1 & PIDS+=($!)
 

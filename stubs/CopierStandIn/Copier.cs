@@ -1,5 +1,5 @@
 // Stand-in for a Canon copier (a device, not rebuilt here): it accepts RAW print jobs on TCP 9100 and keeps
-// them in a folder, and serves a Remote UI on port 8000 that names its model. One instance per copier address.
+// them in a folder, and serves the Remote UI on port 8000 (RemoteUi.cs). One instance per copier address.
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
@@ -9,7 +9,13 @@ using Microsoft.Extensions.Logging;
 
 namespace CopierStandIn;
 
-public sealed record CopierOptions(IPAddress Address, string Model, string JobFolder, int RawPort = 9100, int RemoteUiPort = 8000);
+public sealed record CopierOptions(IPAddress Address, string Model, string JobFolder, int RawPort = 9100, int RemoteUiPort = 8000)
+{
+    public string AdminUser { get; init; } = "Administrator";
+    public string AdminPassword { get; init; } = "7654321";
+    public bool Legacy { get; init; }
+    public string? BookFile { get; init; }
+}
 
 public sealed class Copier : IAsyncDisposable
 {
@@ -24,7 +30,10 @@ public sealed class Copier : IAsyncDisposable
     {
         _options = options;
         _raw = new TcpListener(options.Address, options.RawPort);
+        RemoteUi = new RemoteUi(options);
     }
+
+    public RemoteUi RemoteUi { get; }
 
     public async Task StartAsync()
     {
@@ -41,10 +50,7 @@ public sealed class Copier : IAsyncDisposable
             context.Response.Headers.Server = "CANON HTTP Server";
             await next();
         });
-        app.MapGet("/", () => Results.Redirect("/rps/"));
-        app.MapGet("/rps/", () => Results.Content(
-            $"<html><head><title>Remote UI: Canon {WebUtility.HtmlEncode(_options.Model)}: {_options.Address}</title></head><body></body></html>",
-            "text/html; charset=utf-8"));
+        RemoteUi.Map(app);
         await app.StartAsync();
         _remoteUi = app;
     }

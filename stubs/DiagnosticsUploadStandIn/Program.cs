@@ -3,6 +3,7 @@
 //  --store DIR [--cert-dir DIR]`. With --cert-dir it serves HTTPS with a self-signed certificate for the URL's address,
 // made on first start (server.pfx) and exported as server.cer for the client to trust. Runs until stopped.
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using DiagnosticsUploadStandIn;
@@ -36,7 +37,7 @@ await using var server = new UploadServer(new UploadServerOptions(url, Option("-
     Convert.FromBase64String(Option("--key", "")), Option("--store", Path.Combine(Path.GetTempPath(), "diagnostics-uploads")), certificate));
 await server.StartAsync();
 Console.WriteLine("Diagnostics upload stand-in on " + url);
-var done = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => done.TrySetResult();
+var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal => { signal.Cancel = true; done.TrySetResult(); });
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; done.TrySetResult(); });
 await done.Task;
