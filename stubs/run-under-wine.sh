@@ -7,6 +7,8 @@
 #   stubs/run-under-wine.sh --attach [arguments]      start ValvoVia.exe once more in the running namespace
 #   stubs/run-under-wine.sh --exec COMMAND [...]      run a command inside the running namespace (DISPLAY set)
 #
+# The PC's address can be changed while it runs (job 11), e.g.:
+#   ip -n valvovia addr add 10.77.0.20/24 dev veth0; ip -n valvovia addr del 10.77.0.10/24 dev veth0
 # Settings (environment): VALVOVIA_RUN_DIR (default /tmp/valvovia-wine), VALVOVIA_COPIERS (default
 # "10.77.0.35=iR-ADV C3530"; more copiers separated by ';'), VALVOVIA_TIMEOUT (seconds, default 3600),
 # VALVOVIA_COPIER_ARGS (options for every copier stand-in: --legacy, --admin-user U, --admin-password P; each keeps
@@ -77,9 +79,10 @@ ip netns add "$NS"
 in_ns ip link set lo up
 in_ns ip link add veth0 type veth peer name veth1
 in_ns ip addr add "$PC_IP/24" dev veth0
-in_ns ip addr add "$UPLOAD_IP/24" dev veth0
+in_ns ip addr add "$UPLOAD_IP/24" dev veth1
 IFS=';' read -ra copier_list <<< "$COPIERS"
-for copier in "${copier_list[@]}"; do in_ns ip addr add "${copier%%=*}/24" dev veth0; done
+# The stand-ins' addresses sit on the peer, so the PC's adapter (veth0) holds only the PC's IP.
+for copier in "${copier_list[@]}"; do in_ns ip addr add "${copier%%=*}/24" dev veth1; done
 in_ns ip link set veth1 up
 in_ns ip link set veth0 up
 in_ns ip route add default via 10.77.0.1 dev veth0

@@ -24,6 +24,7 @@ if (certDir.Length > 0)
         var request = new CertificateRequest($"CN={new Uri(url).Host}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var san = new SubjectAlternativeNameBuilder();
         san.AddIpAddress(IPAddress.Parse(new Uri(url).Host));
+        san.AddDnsName(new Uri(url).Host); // Wine's name check reads only DNS names
         request.CertificateExtensions.Add(san.Build());
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));

@@ -33,7 +33,9 @@ public sealed class UploadServer : IAsyncDisposable
         var url = new Uri(_options.Url);
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(System.Net.IPAddress.Parse(url.Host), url.Port, listen =>
         {
-            if (_options.Certificate is { } certificate) listen.UseHttps(certificate);
+            // TLS 1.2: the client under Wine (schannel) does not take TLS 1.3.
+            if (_options.Certificate is { } certificate)
+                listen.UseHttps(certificate, https => https.SslProtocols = System.Security.Authentication.SslProtocols.Tls12);
         }));
         var app = builder.Build();
         app.MapPost(url.AbsolutePath, (Func<HttpContext, Task<IResult>>)ReceiveAsync);

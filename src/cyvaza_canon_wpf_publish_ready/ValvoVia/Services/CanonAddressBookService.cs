@@ -259,6 +259,11 @@ public sealed class CanonAddressBookService
         {
             return Review("전체 페이지 확인 결과가 처음 확인한 원터치 항목과 다릅니다.");
         }
+        if (AddressBookMatcher.SameUrl(found.Host, entry.HostUrl))
+        {
+            _log($"원터치 {found.Number}에 같은 명칭·같은 주소가 이미 있어 다시 등록하지 않습니다.");
+            return new CanonRegistrationResult(CanonRegistrationOutcome.AlreadyRegistered, found.Number, entry.Name, [found]);
+        }
 
         if (!await ShowPageOfAsync(number, ct))
         {
