@@ -90,6 +90,15 @@ public sealed class AddressBookIpChangeTests
         Assert.False(string.IsNullOrEmpty(check.Reason));
     }
 
+    [Theory]
+    [InlineData("HTTP://10.77.0.10:8080/", "http://10.77.0.10:8080", true)]
+    [InlineData("http://10.77.0.10", "http://10.77.0.10:80/", true)]
+    [InlineData("http://10.77.0.10", "http://10.77.0.10:8080", false)]
+    [InlineData("https://10.77.0.10:8080", "http://10.77.0.10:8080", false)]
+    [InlineData("", "", false)]
+    public void Urls_compare_without_case_or_trailing_slash_but_with_scheme_and_port(string a, string b, bool same) =>
+        Assert.Equal(same, AddressBookMatcher.SameUrl(a, b));
+
     [Fact]
     public void Notices_follow_the_registered_ip_the_switch_and_failed_fixes()
     {
