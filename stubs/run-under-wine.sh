@@ -8,7 +8,8 @@
 #   stubs/run-under-wine.sh --exec COMMAND [...]      run a command inside the running namespace (DISPLAY set)
 #
 # The PC's address can be changed while it runs (job 11), e.g.:
-#   ip -n valvovia addr add 10.77.0.20/24 dev veth0; ip -n valvovia addr del 10.77.0.10/24 dev veth0
+#   ip -n valvovia addr del 10.77.0.10/24 dev veth0; ip -n valvovia addr add 10.77.0.20/24 dev veth0
+#   ip -n valvovia route add default via 10.77.0.1 dev veth0
 # Settings (environment): VALVOVIA_RUN_DIR (default /tmp/valvovia-wine), VALVOVIA_COPIERS (default
 # "10.77.0.35=iR-ADV C3530"; more copiers separated by ';'), VALVOVIA_TIMEOUT (seconds, default 3600),
 # VALVOVIA_COPIER_ARGS (options for every copier stand-in: --legacy, --admin-user U, --admin-password P; each keeps

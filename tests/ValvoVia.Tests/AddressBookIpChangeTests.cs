@@ -118,5 +118,8 @@ public sealed class AddressBookIpChangeTests
             .Select(u => u with { Status = PendingAddressBookUpdateStatus.Failed }).ToList();
         Assert.Equal(PcIpChangeNoticeKind.AutoUpdateNeedsReview,
             PcIpChangeNotices.Evaluate("10.77.0.10", "10.77.0.20", true, registrations, failed).Kind);
+        var held = failed.Select(u => u with { Status = PendingAddressBookUpdateStatus.Pending, VerifiedAt = Now }).ToList();
+        Assert.Equal(PcIpChangeNoticeKind.AutoUpdateNeedsReview,
+            PcIpChangeNotices.Evaluate("10.77.0.10", "10.77.0.20", true, registrations, held).Kind);
     }
 }

@@ -47,7 +47,8 @@ public static class PcIpChangeNotices
         var needsReview = pending.Any(p => p.NewPcIp == currentPcIp
             && (p.Status is PendingAddressBookUpdateStatus.Failed or PendingAddressBookUpdateStatus.Skipped
                     or PendingAddressBookUpdateStatus.NotReachable
-                || p.FailureKind == PendingAddressBookFailureKind.ManualReview));
+                || p.FailureKind == PendingAddressBookFailureKind.ManualReview
+                || p is { VerifiedAt: not null, Verified: false }));
         if (needsReview)
         {
             return new PcIpChangeNotice(PcIpChangeNoticeKind.AutoUpdateNeedsReview,
