@@ -35,6 +35,10 @@ case "${1:-}" in
   --exec) shift; exec ip netns exec "$NS" "$@" ;;
 esac
 
+if ip netns list | grep -qw "$NS"; then
+  echo "The namespace $NS exists already: another run is active (use --attach), or delete it: ip netns del $NS" >&2
+  exit 1
+fi
 # A wineserver for this prefix outside the namespace would make Wine use the host's interfaces.
 for pid in $(pgrep -x wineserver || true); do
   if tr '\0' '\n' < "/proc/$pid/environ" 2>/dev/null | grep -qx "WINEPREFIX=$WINEPREFIX"; then
@@ -42,10 +46,6 @@ for pid in $(pgrep -x wineserver || true); do
     exit 1
   fi
 done
-if ip netns list | grep -qw "$NS"; then
-  echo "The namespace $NS exists already: another run is active (use --attach), or delete it: ip netns del $NS" >&2
-  exit 1
-fi
 
 need=()
 for tool in wine:wine64 Xvfb:xvfb openbox:openbox xdotool:xdotool import:imagemagick chromium:chromium; do
