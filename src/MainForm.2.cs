@@ -458,7 +458,7 @@ public sealed partial class MainForm : Form
         return StyleSecondary(new Button { Text = text }, onClick);
     }
 
-    private static Button StyleSecondary(Button button, EventHandler onClick)
+    internal static Button StyleSecondary(Button button, EventHandler onClick)
     {
         button.FlatStyle = FlatStyle.Flat;
         button.BackColor = Color.White;

@@ -110,25 +110,8 @@ public sealed class DiagnosticsUploadSetupForm : Form
         Font = new Font("Malgun Gothic", 9.5f, FontStyle.Bold),
     };
 
-    private static Button Button(string text, EventHandler onClick)
-    {
-        var button = new Button
-        {
-            Text = text,
-            Size = new Size(96, 32),
-            FlatStyle = FlatStyle.Flat,
-            BackColor = Color.White,
-            ForeColor = Color.FromArgb(18, 58, 112),
-            Font = new Font("Malgun Gothic", 9f, FontStyle.Bold),
-            Cursor = Cursors.Hand,
-            UseVisualStyleBackColor = false,
-            Margin = new Padding(8, 4, 0, 0),
-        };
-        button.FlatAppearance.BorderColor = Color.FromArgb(176, 190, 208);
-        button.FlatAppearance.BorderSize = 1;
-        button.Click += onClick;
-        return button;
-    }
+    private static Button Button(string text, EventHandler onClick) =>
+        MainForm.StyleSecondary(new Button { Text = text, Size = new Size(96, 32), Margin = new Padding(8, 4, 0, 0) }, onClick);
 
     private static void AddRow(TableLayoutPanel table, Control control, int height)
     {
