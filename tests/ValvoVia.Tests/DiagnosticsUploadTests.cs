@@ -58,6 +58,19 @@ public sealed class DiagnosticsUploadTests : IDisposable
         Assert.Contains("\"schema\":\"dcc-diagnostics/1\"", body);
     }
 
+    [Theory]
+    [InlineData("http://upload.test/api", "cpk1", 32, "https://")]
+    [InlineData("https://upload.test/api?x=1", "cpk1", 32, "https://")]
+    [InlineData("https://upload.test/api", "bad id", 32, "키 ID")]
+    [InlineData("https://upload.test/api", "cpk1", 31, "32바이트")]
+    public void Setup_refuses_a_plain_endpoint_a_bad_key_id_and_a_short_key(string endpoint, string keyId, int keyBytes, string message)
+    {
+        var error = Assert.Throws<ArgumentException>(() =>
+            DiagnosticsUploadService.SaveConfig(endpoint, keyId, Convert.ToBase64String(new byte[keyBytes]), _folder));
+        Assert.Contains(message, error.Message);
+        Assert.False(File.Exists(Path.Combine(_folder, DiagnosticsUploadService.ConfigFileName)));
+    }
+
     [Fact]
     public void A_config_with_a_plain_key_is_not_used()
     {
