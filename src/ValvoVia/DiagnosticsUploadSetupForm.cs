@@ -29,7 +29,7 @@ public sealed class DiagnosticsUploadSetupForm : Form
         _endpointBox.Text = config?.Endpoint ?? DiagnosticsUploadService.DefaultEndpoint;
         _keyIdBox.Text = config?.KeyId ?? "";
         _keyBox.UseSystemPasswordChar = true;
-        _keyBox.PlaceholderText = config is null ? "base64 (32바이트 이상)" : "저장된 키를 바꾸려면 다시 입력하세요";
+        _keyBox.PlaceholderText = config is null ? "base64 (32바이트 이상)" : "저장하려면 키(base64)를 다시 입력하세요";
 
         var table = new TableLayoutPanel
         {
