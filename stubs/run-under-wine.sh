@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
-# Starts ValvoVia here: Wine (from Debian) stands in for Windows, the host. Everything runs inside a network
-# namespace of its own (PC 10.77.0.10/24, copier stand-ins 10.77.0.35/24, ...), because the program scans its
-# subnet. The copier stand-ins run natively inside it, then ValvoVia.exe (win-x64) runs under Wine inside it.
+# Starts ValvoVia here: Wine (from Debian) stands in for Windows, the host. Everything runs inside network
+# namespaces of its own, because the program scans its subnet: the PC's (lo and veth0 with 10.77.0.10/24; Xvfb,
+# Chromium and ValvoVia.exe (win-x64) under Wine) and the devices' (veth1 with the copier stand-ins 10.77.0.35/24, ...
+# and the upload stand-in, running natively), so that the PC holds only its own address.
 #
 #   stubs/run-under-wine.sh [ValvoVia arguments]     start everything, run the program, clean up when it exits
 #   stubs/run-under-wine.sh --attach [arguments]      start ValvoVia.exe once more in the running namespace
-#   stubs/run-under-wine.sh --exec COMMAND [...]      run a command inside the running namespace (DISPLAY set)
+#   stubs/run-under-wine.sh --exec COMMAND [...]      run a command inside the PC's running namespace (DISPLAY set)
 #
 # The PC's address can be changed while it runs (job 11), e.g.:
 #   ip -n valvovia addr del 10.77.0.10/24 dev veth0; ip -n valvovia addr add 10.77.0.20/24 dev veth0
@@ -22,6 +23,7 @@ set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN=${VALVOVIA_RUN_DIR:-/tmp/valvovia-wine}
 NS=valvovia
+DEV_NS=valvovia-devices
 PC_IP=10.77.0.10
 UPLOAD_IP=10.77.0.50
 DISPLAY_NO=:77
@@ -29,14 +31,15 @@ COPIERS=${VALVOVIA_COPIERS:-10.77.0.35=iR-ADV C3530}
 export WINEPREFIX=$RUN/prefix WINEDEBUG=-all DISPLAY=$DISPLAY_NO
 
 in_ns() { ip netns exec "$NS" "$@"; }
+in_dev() { ip netns exec "$DEV_NS" "$@"; }
 
 case "${1:-}" in
   --attach) shift; exec ip netns exec "$NS" timeout "${VALVOVIA_TIMEOUT:-3600}" wine "$RUN/app/ValvoVia.exe" "$@" ;;
   --exec) shift; exec ip netns exec "$NS" "$@" ;;
 esac
 
-if ip netns list | grep -qw "$NS"; then
-  echo "The namespace $NS exists already: another run is active (use --attach), or delete it: ip netns del $NS" >&2
+if ip netns list | grep -qE "^($NS|$DEV_NS)( |$)"; then
+  echo "The namespace $NS or $DEV_NS exists already: another run is active (use --attach), or delete them: ip netns del NAME" >&2
   exit 1
 fi
 # A wineserver for this prefix outside the namespace would make Wine use the host's interfaces.
@@ -68,23 +71,26 @@ PIDS=()
 cleanup() {
   set +e
   in_ns env WINEPREFIX="$WINEPREFIX" wineserver -k 2>/dev/null
-  for pid in "${PIDS[@]}" $(ip netns pids "$NS" 2>/dev/null); do kill "$pid" 2>/dev/null; done
+  for pid in "${PIDS[@]}" $(ip netns pids "$NS" 2>/dev/null) $(ip netns pids "$DEV_NS" 2>/dev/null); do kill "$pid" 2>/dev/null; done
   sleep 2
-  for pid in $(ip netns pids "$NS" 2>/dev/null); do kill -9 "$pid" 2>/dev/null; done
+  for pid in $(ip netns pids "$NS" 2>/dev/null) $(ip netns pids "$DEV_NS" 2>/dev/null); do kill -9 "$pid" 2>/dev/null; done
   wait 2>/dev/null
   ip netns del "$NS" 2>/dev/null
+  ip netns del "$DEV_NS" 2>/dev/null
 }
 trap cleanup EXIT
 
 ip netns add "$NS"
+ip netns add "$DEV_NS"
 in_ns ip link set lo up
-in_ns ip link add veth0 type veth peer name veth1
+in_dev ip link set lo up
+in_ns ip link add veth0 type veth peer name veth1 netns "$DEV_NS"
 in_ns ip addr add "$PC_IP/24" dev veth0
-in_ns ip addr add "$UPLOAD_IP/24" dev veth1
+in_dev ip addr add "$UPLOAD_IP/24" dev veth1
 IFS=';' read -ra copier_list <<< "$COPIERS"
-# The stand-ins' addresses sit on the peer, so the PC's adapter (veth0) holds only the PC's IP.
-for copier in "${copier_list[@]}"; do in_ns ip addr add "${copier%%=*}/24" dev veth1; done
-in_ns ip link set veth1 up
+# The stand-ins' addresses sit on the peer in the devices' namespace, so the PC holds only its own IP.
+for copier in "${copier_list[@]}"; do in_dev ip addr add "${copier%%=*}/24" dev veth1; done
+in_dev ip link set veth1 up
 in_ns ip link set veth0 up
 in_ns ip route add default via 10.77.0.1 dev veth0
 
@@ -100,12 +106,12 @@ ip netns exec "$NS" chromium --headless --no-sandbox --disable-gpu --disable-bac
 for copier in "${copier_list[@]}"; do
   ip=${copier%%=*}
   # shellcheck disable=SC2086 # VALVOVIA_COPIER_ARGS holds several options
-  ip netns exec "$NS" dotnet "$RUN/copier/CopierStandIn.dll" --ip "$ip" --model "${copier#*=}" --jobs "$RUN/jobs/$ip" \
+  in_dev dotnet "$RUN/copier/CopierStandIn.dll" --ip "$ip" --model "${copier#*=}" --jobs "$RUN/jobs/$ip" \
     --book "$RUN/book-$ip.json" ${VALVOVIA_COPIER_ARGS:-} > "$RUN/copier-$ip.log" 2>&1 & PIDS+=($!)
 done
 
 [ -f "$RUN/upload-key.txt" ] || head -c 32 /dev/urandom | base64 > "$RUN/upload-key.txt"
-ip netns exec "$NS" dotnet "$RUN/upload/DiagnosticsUploadStandIn.dll" --url "https://$UPLOAD_IP/copier/api_canon_diagnostics.php" \
+in_dev dotnet "$RUN/upload/DiagnosticsUploadStandIn.dll" --url "https://$UPLOAD_IP/copier/api_canon_diagnostics.php" \
   --key-id "${VALVOVIA_UPLOAD_KEY_ID:-cpk1}" --key "${VALVOVIA_UPLOAD_KEY:-$(cat "$RUN/upload-key.txt")}" \
   --store "$RUN/uploads" --cert-dir "$RUN/upload-cert" > "$RUN/upload.log" 2>&1 & PIDS+=($!)
 
@@ -119,7 +125,8 @@ if [ ! -f "$WINEPREFIX/system.reg" ]; then
   cp /usr/share/fonts/truetype/nanum/NanumGothic*.ttf "$WINEPREFIX/drive_c/windows/Fonts/"
 fi
 mkdir -p "$WINEPREFIX/drive_c/windows/system32/WindowsPowerShell/v1.0"
-cp -ru "$RUN/powershell/." "$WINEPREFIX/drive_c/windows/system32/WindowsPowerShell/v1.0/"
+# On every run: wineboot writes Wine's own powershell.exe here, newer than the stand-in's.
+cp -r "$RUN/powershell/." "$WINEPREFIX/drive_c/windows/system32/WindowsPowerShell/v1.0/"
 for _ in 1 2 3 4 5 6 7 8 9 10; do [ -f "$RUN/upload-cert/server.cer" ] && break; sleep 1; done
 in_ns wine powershell -Command "Import-Certificate -FilePath 'Z:$RUN/upload-cert/server.cer' -CertStoreLocation 'Cert:\LocalMachine\Root'" >/dev/null
 [ -z "${VALVOVIA_REG:-}" ] || in_ns wine regedit /S "$VALVOVIA_REG"
