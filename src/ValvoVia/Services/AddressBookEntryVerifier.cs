@@ -34,7 +34,7 @@ public static class AddressBookEntryVerifier
         }
 
         var found = match.First!;
-        if (!SameSlot(found.Number, slot))
+        if (!PendingAddressBookUpdater.SameSlot(found.Number, slot))
         {
             return new(AddressBookEntryCheck.NameAtOtherSlot, found,
                 $"주소록 명칭 '{addressBookName}'이(가) 기록한 원터치 {slot}이 아닌 {found.Number}에 있습니다.");
@@ -54,11 +54,8 @@ public static class AddressBookEntryVerifier
     /// <summary>슬롯 번호의 등록된 행. 없거나 미등록이면 null.</summary>
     private static AddressBookSlotInfo? SlotRow(IReadOnlyList<IReadOnlyList<string>> rows, string slot) =>
         rows.Where(cells => !AddressBookMatcher.IsEmptyRow(cells) && cells.Count > AddressBookMatcher.HostCell
-                            && SameSlot(cells[AddressBookMatcher.NumberCell], slot))
+                            && PendingAddressBookUpdater.SameSlot(cells[AddressBookMatcher.NumberCell], slot))
             .Select(cells => new AddressBookSlotInfo(cells[AddressBookMatcher.NumberCell].Trim(), cells[AddressBookMatcher.NameCell].Trim(),
                 cells[AddressBookMatcher.OneTouchNameCell].Trim(), cells[AddressBookMatcher.HostCell].Trim()))
             .FirstOrDefault();
-
-    private static bool SameSlot(string a, string b) =>
-        a.Trim() == b.Trim() || int.TryParse(a.Trim(), out var x) && int.TryParse(b.Trim(), out var y) && x == y;
 }

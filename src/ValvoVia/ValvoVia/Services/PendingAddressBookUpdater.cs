@@ -442,7 +442,7 @@ public sealed class PendingAddressBookUpdater
     private static bool IsIPv4(string? ip)
         => IPAddress.TryParse(ip, out var a) && a.AddressFamily == AddressFamily.InterNetwork;
 
-    private static bool SameSlot(string a, string b)
+    internal static bool SameSlot(string a, string b)
         => a.Trim() == b.Trim()
            || int.TryParse(a.Trim(), out var x) && int.TryParse(b.Trim(), out var y) && x == y;
 }
