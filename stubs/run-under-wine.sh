@@ -32,6 +32,7 @@ export WINEPREFIX=$RUN/prefix WINEDEBUG=-all DISPLAY=$DISPLAY_NO
 
 in_ns() { ip netns exec "$NS" "$@"; }
 in_dev() { ip netns exec "$DEV_NS" "$@"; }
+ns_pids() { ip netns pids "$NS" 2>/dev/null; ip netns pids "$DEV_NS" 2>/dev/null; }
 
 case "${1:-}" in
   --attach) shift; exec ip netns exec "$NS" timeout "${VALVOVIA_TIMEOUT:-3600}" wine "$RUN/app/ValvoVia.exe" "$@" ;;
@@ -71,9 +72,9 @@ PIDS=()
 cleanup() {
   set +e
   in_ns env WINEPREFIX="$WINEPREFIX" wineserver -k 2>/dev/null
-  for pid in "${PIDS[@]}" $(ip netns pids "$NS" 2>/dev/null) $(ip netns pids "$DEV_NS" 2>/dev/null); do kill "$pid" 2>/dev/null; done
+  for pid in "${PIDS[@]}" $(ns_pids); do kill "$pid" 2>/dev/null; done
   sleep 2
-  for pid in $(ip netns pids "$NS" 2>/dev/null) $(ip netns pids "$DEV_NS" 2>/dev/null); do kill -9 "$pid" 2>/dev/null; done
+  for pid in $(ns_pids); do kill -9 "$pid" 2>/dev/null; done
   wait 2>/dev/null
   ip netns del "$NS" 2>/dev/null
   ip netns del "$DEV_NS" 2>/dev/null
