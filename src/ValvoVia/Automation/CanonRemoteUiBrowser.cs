@@ -243,7 +243,7 @@ function __fire(el, name) {
         {
             if (_trustedCertificateAuthority is not null && Uri.TryCreate(e.RequestUri, UriKind.Absolute, out var target)
                 && target.Scheme == Uri.UriSchemeHttps
-                && string.Equals(target.Authority, _trustedCertificateAuthority, StringComparison.OrdinalIgnoreCase))
+                && string.Equals($"{target.Host}:{target.Port}", _trustedCertificateAuthority, StringComparison.OrdinalIgnoreCase))
             {
                 e.Action = CoreWebView2ServerCertificateErrorAction.AlwaysAllow;
             }
