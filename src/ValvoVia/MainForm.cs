@@ -1,507 +1,515 @@
-using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
+using System.Linq;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Collections.Generic;
+using Microsoft.Win32;
+using ValvoVia.Automation;
 using ValvoVia.Services;
 
 namespace ValvoVia;
 
 public sealed partial class MainForm : Form
 {
-    private async Task<string?> RefreshHttpsCertificateForCurrentIpAsync(
-        string newIp,
-        CancellationToken ct)
-    {
-        if (_isClosing) return "프로그램이 종료되는 중입니다.";
-        if (_busy || IsInstallBusy) return "다른 스캔 서버 작업이 진행 중이라 인증서 갱신을 미뤘습니다.";
+    private CanonRemoteUiBrowser _canonBrowser = null!;
+    private bool _canonBusy;
+    private bool _printerBusy;
+    private const string DefaultCanonAdminPassword = "7654321";
+    private const string DefaultPrinterName = "캐논 컬러복사기";
+    private bool _updatingChecks;
+    private bool _multiSelectMode;
+    private string _printerNameBeforeMulti = null!;
+    private string _activeCopierModel = null!;
+    private RowStyle _batchProgressRow = null!;
+    private const bool ShowDevelopmentModes = false;
+    private bool _discovering;
+    private bool _oneClickBusy;
+    private bool _applyingDevice;
+    private bool _settingPrinterName;
+    private bool _printerNameEdited;
+    private bool _settingAddressBookName;
+    private bool _addressBookNameEdited;
+    private int _probeVersion;
+    private CancellationTokenSource? _startCts;
+    private bool _isClosing;
+    private bool _allowClose;
+    private bool _busy;
+    private bool _suspendModeEvents;
+    private bool _folderReady;
+    private bool _firewallReady;
+    private bool _serverReady;
+    private int _autoHideGeneration;
+    private int _warningLogCount;
+    private readonly AppSettings _saved;
+    private readonly bool _startedInBackground;
+    private readonly TrayController _tray;
+    private readonly WebDavServer _server = new();
+    private bool _individualBusy;
+    private RowStyle _ipChangeRow = null!;
+    private RowStyle _cardRow = null!;
+    private int _healthFailures;
+    private bool _healthChecking;
+    private bool _exitRequested;
+    private bool _exitConfirmOpen;
+    private bool _shownOnce;
+    private string _previousPcIp = null!;
+    private PcIpChangeMonitor? _ipMonitor;
+    internal AddressBookIpChangePlan? LastIpChangePlan => _lastIpChangePlan;
+    private AddressBookIpChangePlan? _lastIpChangePlan;
+    private PendingAddressBookVerifier? _ipVerifier;
+    private PendingAddressBookUpdater? _ipUpdater;
+    private bool _ipRetryScheduled;
+    private bool _ipVerifyQueued;
+    private bool _ipVerifyBusy;
+    private CancellationTokenSource? _ipVerifyCts;
+    private ScanServerCertificateRefresher? _certificateRefresher;
+    private bool _certificateIpChanged;
+    private ScanSettings? _runningSettings;
 
-        var settings = _runningSettings;
-        if (settings is null
-            || !settings.UseHttps
-            || !_server.IsRunning
-            || !_serverReady)
+    private const string OneClickButtonText = "원클릭 설치\n프린터·스캔 한번에";
+    private const string CopyrightSuffix = "   |   © 2026 예시오피스. All rights reserved.";
+    private const int DeviceRowHeight = 32;
+    private const int MaxVisibleDeviceRows = 2;
+    private const int CardSelectedCaptionHeight = 26;
+    private const string MultiPrinterNameText = "장비별 자동 지정 (모델명 기준)";
+
+    private readonly ComboBox _ipCombo = new();
+    private readonly TextBox _folderBox = new();
+    private readonly TextBox _portBox = new();
+    private readonly TextBox _userBox = new();
+    private readonly TextBox _passwordBox = new();
+    private readonly TextBox _logBox = new();
+    private readonly Button _serverButton = new();
+    private readonly Button _passwordButton = new();
+    private readonly Button _browseButton = new();
+    private readonly RadioButton _httpsRadio = new();
+    private readonly RadioButton _httpRadio = new();
+    private readonly Label _folderStatus = new();
+    private readonly Label _firewallStatus = new();
+    private readonly Label _serverStatus = new();
+    private readonly Label _readyStatus = new();
+    private readonly Label _protocolValue = new();
+    private readonly Label _hostValue = new();
+    private readonly Label _portValue = new();
+    private readonly Label _pathValue = new();
+    private readonly Label _userValue = new();
+    private readonly Label _passwordValue = new();
+    private readonly TextBox _canonIpBox = new();
+    private readonly TextBox _canonAdminBox = new();
+    private readonly TextBox _canonAdminPasswordBox = new();
+    private readonly Button _canonAdminPasswordButton = new();
+    private readonly TextBox _canonNameBox = new();
+    private readonly TextBox _canonSlotBox = new();
+    private readonly Button _canonRegisterButton = new();
+    private readonly Button _canonDiagnosticsButton = new();
+    private readonly Button _diagnosticsUploadButton = new();
+    private readonly TextBox _printerNameBox = new();
+    private readonly TextBox _printerDriverBox = new();
+    private readonly Button _discoverButton = new();
+    private readonly List<DeviceRow> _deviceRows = new();
+    private readonly Panel _deviceListPanel = new();
+    private readonly CheckBox _selectAllCheck = new();
+    private readonly Label _selectedCountLabel = new();
+    private readonly Label _batchProgress = new();
+    private IReadOnlyList<BatchDeviceResult> _lastBatchResults = Array.Empty<BatchDeviceResult>();
+    private readonly Label _deviceStatus = new();
+    private readonly CheckBox _installPrinterCheck = new();
+    private readonly CheckBox _setDefaultPrinterCheck = new();
+    private readonly CheckBox _installScanCheck = new();
+    private readonly Button _oneClickButton = new();
+    private readonly Label _basicStatus = new();
+    private readonly Button _advancedToggle = new();
+    private readonly TableLayoutPanel _advancedTable = new();
+    private readonly RadioButton _scanWebDavRadio = new();
+    private readonly RadioButton _scanFtpRadio = new();
+    private readonly System.Windows.Forms.Timer _ipProbeTimer = new() { Interval = 700 };
+    private string _printerNameAutoBase = "캐논 컬러복사기";
+    private readonly Panel _body = new();
+    private readonly TableLayoutPanel _formTable = new();
+    private readonly Icon _appIcon = TrayController.CreateAppIcon();
+    private readonly CheckBox _desktopShortcutCheck = new();
+    private readonly CheckBox _autoStartCheck = new();
+    private readonly CheckBox _autoIpUpdateCheck = new();
+    private readonly Label _ipChangeNotice = new();
+    private PcIpChangeNotice _ipNotice = PcIpChangeNotice.None;
+    private readonly Label _pcInfoLabel = new();
+    private readonly Label _cardTitle = new();
+    private readonly Label _cardModel = new();
+    private readonly Label _cardDetail = new();
+    private readonly TableLayoutPanel _cardTable = new();
+    private readonly Label _cardCount = new();
+    private readonly Label _selectGuide = new();
+    private readonly TableLayoutPanel _selectPanel = new();
+    private readonly Label _selectedCaption = new();
+    private readonly Label _serverAddressLabel = new();
+    private readonly Button _serverOnlyButton = new();
+    private readonly Button _printerOnlyButton = new();
+    private readonly Button _scanOnlyButton = new();
+    private readonly System.Windows.Forms.Timer _healthTimer = new() { Interval = 15000 };
+    private readonly Label _versionLabel = new();
+    private readonly InstallFeatures _features = InstallFeatures.Load();
+
+    public MainForm(
+        ScanSettings initial,
+        AppSettings saved,
+        bool startedInBackground,
+        IReadOnlyList<string> startupNotes)
+    {
+        _saved = saved;
+        _startedInBackground = startedInBackground;
+        Font = new Font("Malgun Gothic", 9.75f);
+        AutoScaleMode = AutoScaleMode.Font;
+        Text = "Print & Scan Connect";
+        Icon = _appIcon;
+        StartPosition = FormStartPosition.CenterScreen;
+        ClientSize = new Size(760, 900);
+        MinimumSize = new Size(720, 700);
+        BackColor = Color.FromArgb(244, 247, 251);
+
+        _tray = new TrayController(_appIcon);
+        _tray.OpenRequested += (_, _) => ShowMainWindow();
+        _tray.OpenFolderRequested += (_, _) => OpenScanFolder();
+        _tray.RestartRequested += async (_, _) => await RestartServerAsync(notify: true);
+        _tray.ExitRequested += (_, _) => RequestExit();
+
+        BuildUi(initial);
+        ApplySavedNetworkSelection();
+
+        // 서버 상태는 전용 스레드가 아니라 UI 타이머로 확인합니다.
+        _healthTimer.Tick += OnHealthTimerTick;
+        _healthTimer.Start();
+
+        _server.FileSaved += OnFileSaved;
+        _server.ErrorOccurred += OnServerError;
+
+        FormClosing += OnFormClosingAsync;
+        Shown += (_, _) =>
         {
-            return "스캔 서버가 HTTPS로 실행 중이 아닙니다.";
+            FitFormTable();
+            if (_shownOnce) return;
+            _shownOnce = true;
+            if (_ipCombo.Items.Count == 0)
+            {
+                AppendLog("사용 가능한 IPv4를 찾지 못했습니다.");
+                return;
+            }
+
+            DiscoverDevicesAsync(false);
+        };
+        if (!startedInBackground)
+        {
+            AppendLog("프로그램이 시작되었습니다.");
         }
 
-        _busy = true;
-        _serverButton.Enabled = false;
-        UpdateActionLock();
+        foreach (var note in startupNotes)
+        {
+            AppendLog("참고: " + note);
+        }
 
-        X509Certificate2? certificate = null;
+        if (!startedInBackground)
+        {
+            LogPcIpChange();
+        }
 
+        UpdateIpChangeNotice();
+        UpdateStatus();
+
+        // IP가 바뀌면 복합기 주소록의 스캔 주소도 따라가도록 감시합니다(켜져 있을 때).
+        StartPcIpMonitor();
+    }
+
+    private void StartPcIpMonitor()
+    {
         try
         {
-            try
-            {
-                certificate = (await Task.Run(() =>
-                    CertificateManager.Prepare(NetworkHelper.GetLocalIPv4Addresses()), ct)
-                        .ConfigureAwait(true)).Certificate;
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException)
-            {
-                return "HTTPS 인증서를 새 PC IP에 맞게 준비하지 못했습니다. " + ex.Message;
-            }
-
-            AppendLog("[NETWORK] HTTPS 인증서 새 IP 적용 완료");
-
-            if (_isClosing || ct.IsCancellationRequested)
-            {
-                return "인증서 갱신이 취소되었습니다.";
-            }
-
-            AppendLog("[NETWORK] " + ServerProtocolName() + " 서버 안전 재시작");
-            await _server.StopAsync().ConfigureAwait(true);
-
-            var certificateToUse = certificate;
-            certificate = null;
-
-            try
-            {
-                await _server.StartAsync(settings, CancellationToken.None, certificateToUse)
-                             .ConfigureAwait(true);
-            }
-            catch (Exception ex)
-            {
-                AppendLog("[NETWORK] 스캔 서버 재시작 실패 - 한 번 더 시작합니다. "
-                          + DescribeStartError(ex, settings.Port));
-                try
-                {
-                    await _server.StartAsync(settings, CancellationToken.None, null).ConfigureAwait(true);
-                }
-                catch (Exception ex2)
-                {
-                    ApplyStoppedUi();
-                    AppendLog("✕ 스캔 서버가 중지되었습니다. 트레이 메뉴의 [스캔 서버 다시 시작]을 눌러주세요.");
-                    _tray.ShowBalloon("스캔 서버가 중지되었습니다. 트레이 메뉴의 [스캔 서버 다시 시작]을 눌러주세요.", ToolTipIcon.Warning);
-                    return ServerProtocolName() + " 서버 재시작에 실패했습니다. " + DescribeStartError(ex2, settings.Port);
-                }
-            }
-
-            if (_isClosing)
-            {
-                await SafeStopAsync().ConfigureAwait(true);
-                return "프로그램이 종료되는 중입니다.";
-            }
-
-            _healthFailures = 0;
-            UpdateStatus();
-
-            return null;
+            // 사전 네트워크 선택(자동 시작의 마지막 선택 유지)이 있으면 그 어댑터로 추적합니다.
+            _ipMonitor = new PcIpChangeMonitor(() => (_saved.PcIp, _saved.AdapterId), AppendLog);
+            _ipMonitor.ConfirmedChanged += OnScanIpConfirmed;
+            _ipMonitor.Start();
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
-            if (!_server.IsRunning && !_isClosing)
+            AppendLog("[NETWORK] PC IP 변경 감시를 시작하지 못했습니다: " + ex.Message);
+        }
+    }
+
+    private void OnScanIpConfirmed(ScanNetworkInfo current, string? previousIp)
+    {
+        if (_isClosing || IsDisposed) return;
+
+        // 시작하자마다(등록 기록이 없을 때) "변경 감지"라고 보지 않습니다.
+        var registrations = _saved.AddressBookRegistrations ?? [];
+        if (registrations.Count == 0)
+        {
+            if (previousIp != null)
             {
-                ApplyStoppedUi();
+                AppendLog($"[NETWORK] PC IP 변경 확인 ({previousIp} → {current.Ip}) - 등록된 주소록 기록 없음");
+            }
+            return;
+        }
+
+        var pending = _saved.PendingAddressBookUpdates ?? [];
+        var plan = AddressBookIpChangePlanner.Plan(registrations, pending, current, DateTimeOffset.Now);
+        _lastIpChangePlan = plan;
+
+        if (plan.ChangedRecords == 0)
+        {
+            if (plan.Removed > 0)
+            {
+                // IP 변경 감지 이후 사용자가 기존 IP로 되돌린 경우입니다.
+                // 아직 복합기에 적용 가능한 새 IP로 오판하지 않도록 대기 목록을 정리합니다.
+                AppendLog($"[NETWORK] PC IP가 등록 당시({current.Ip})와 같아 대기 중이던 자동수정 후보 {plan.Removed}건을 정리했습니다.");
+            }
+            else if (previousIp != null)
+            {
+                AppendLog("[NETWORK] PC IP 변경 확인 - 수정할 주소록 없음");
+            }
+        }
+        else
+        {
+            var subnet = current.PrefixLength > 0 ? $"/{current.PrefixLength}" : "서브넷 확인 불가";
+            AppendLog($"[NETWORK] PC IP 변경 감지: {string.Join(", ", plan.OldPcIps)} → {current.Ip} (주소록 등록 당시 대비, {subnet}, 어댑터: {current.AdapterName})");
+
+            if (plan.Pending.Count > 0)
+            {
+                AppendLog($"[NETWORK] 주소록 자동수정 후보 {plan.Pending.Count}대 발견");
+                foreach (var p in plan.Pending)
+                {
+                    AppendLog($"[NETWORK] {p.Model ?? "Canon (모델 미확인)"} / {p.CopierIp} / {p.Slot} / {p.AddressBookName}  ({p.OldUrl} → {p.NewUrl})");
+                }
+            }
+            else
+            {
+                AppendLog("[NETWORK] PC IP 변경 확인 - 수정할 주소록 없음");
             }
 
-            return "HTTPS 인증서 갱신 중 오류가 발생했습니다. " + ex.Message;
+            if (plan.Held.Count > 0)
+            {
+                AppendLog("[NETWORK] 네트워크 환경 변경 - 기존 복합기 자동수정 보류");
+                foreach (var held in plan.Held)
+                {
+                    AppendLog($"[NETWORK] {held.Model ?? "Canon (모델 미확인)"} / {held.CopierIp} / {held.Slot} / {held.AddressBookName} - {held.Reason}");
+                }
+            }
+
+            foreach (var review in plan.NeedsReview)
+            {
+                AppendLog($"[NETWORK] {review.Model ?? "Canon (모델 미확인)"} / {review.CopierIp} / {review.Slot} / {review.AddressBookName} - 이전 자동수정 실패로 확인 필요 (자동으로 다시 시도하지 않음): {review.Reason}");
+            }
+
+            if (plan.Added == 0)
+            {
+                AppendLog("[NETWORK] 이미 감지된 변경입니다 - 같은 후보를 다시 추가하지 않았습니다.");
+            }
+        }
+
+        if (plan.Added > 0 || plan.Removed > 0)
+        {
+            _saved.PendingAddressBookUpdates = plan.Updates;
+            TrySaveSettings();
+        }
+
+        // 검증 대기(Unverified) 후보도 자동수정 대상이므로 어느 쪽이든 검증을 시작합니다.
+        if (plan.Pending.Any(i => PendingAddressBookVerifier.NeedsVerification(i) || PendingAddressBookUpdater.WhyNotEligible(i) == null))
+        {
+            _ = VerifyPendingAddressBookUpdatesAsync();
+        }
+    }
+
+    private async Task VerifyPendingAddressBookUpdatesAsync()
+    {
+        if (_ipVerifyQueued || (_ipVerifier?.IsRunning ?? false) || (_ipUpdater?.IsRunning ?? false))
+        {
+            AppendLog("[NETWORK] 주소록 검증·자동수정이 이미 예정·진행 중입니다 - 중복 실행하지 않습니다.");
+            return;
+        }
+        _ipVerifyQueued = true;
+
+        AddressBookUpdateRunSummary? summary = null;
+        try
+        {
+            var waited = TimeSpan.Zero;
+            while (AnyActionBusy)
+            {
+                if (waited == TimeSpan.Zero)
+                {
+                    AppendLog("[NETWORK] 다른 작업이 진행 중이라 끝난 뒤 주소록 검증을 시작합니다.");
+                }
+
+                if (waited >= IpVerifyWaitLimit)
+                {
+                    AppendLog("[NETWORK] 다른 작업이 오래 진행되어 이번에는 검증하지 않습니다. 다음 PC IP 확인 때 다시 검증합니다.");
+                    return;
+                }
+
+                await Task.Delay(TimeSpan.FromSeconds(5));
+                waited += TimeSpan.FromSeconds(5);
+                if (_isClosing || IsDisposed)
+                {
+                    return;
+                }
+            }
+
+            _ipVerifier ??= new PendingAddressBookVerifier(
+                (ip, ct) => CanonDeviceDiscovery.IdentifyAsync(ip, ct),
+                async (ip, credentials, ct) => await CanonAddressBookReader.ReadOneTouchListAsync(ip, credentials, AppendLog, ct),
+                CurrentCanonAdminCredentials,
+                AppendLog);
+
+            _ipUpdater ??= new PendingAddressBookUpdater(
+                () => _saved.EnableAutomaticAddressBookIpUpdate,
+                () => ScanNetworkLocator.Resolve(_saved.PcIp, _saved.AdapterId),
+                (ip, ct) => CanonDeviceDiscovery.IdentifyAsync(ip, ct),
+                // 스캔 서버 쪽 점검도 취소·종료 요청이 전파되도록 같은 토큰을 넘깁니다.
+                CheckScanServerForAutoUpdateAsync,
+                CanonAddressBookEditSelectors.IsReady,
+                async (ip, credentials, ct) => await CanonAddressBookEditSession.OpenAsync(ip, credentials, AppendLog, ct),
+                CurrentCanonAdminCredentials,
+                AppendLog);
+
+            _ipVerifyBusy = true;
+            UpdateActionLock();
+            _ipVerifyCts = new CancellationTokenSource();
+            // 수정하기 전에 검증을 끝냅니다.
+            await _ipVerifier.VerifyAllAsync(
+                (_saved.PendingAddressBookUpdates ?? []).ToList(),
+                (before, after) => ApplyPendingAddressBookResult(before, after, "[NETWORK] 등록 기록을 현재 PC IP 기준으로 갱신했습니다. (복합기 주소록은 이미 새 주소였음)"),
+                _ipVerifyCts.Token);
+
+            _certificateIpChanged = false;
+            summary = await _ipUpdater.UpdateAllAsync(
+                // 검증을 거쳐 갱신된 목록을 다시 읽습니다.
+                (_saved.PendingAddressBookUpdates ?? []).ToList(),
+                (before, after) => ApplyPendingAddressBookResult(before, after, "[NETWORK] 복합기에서 새 주소를 확인한 뒤 등록 기록을 새 PC IP로 갱신했습니다."),
+                _ipVerifyCts.Token);
+
+            if (_certificateIpChanged && !summary.IpChanged)
+            {
+                // 인증서 재생성·재시작은 PC IP가 바뀔 때만 일어나므로 연결을 다시 확인합니다.
+                summary = summary with { IpChanged = true, RetryLater = false };
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            if (!_isClosing)
+            {
+                AppendLog("[NETWORK] 주소록 검증·자동수정이 취소되었습니다.");
+            }
+        }
+        catch (Exception ex)
+        {
+            AppendLog("[NETWORK] 주소록 검증·자동수정 중 오류: " + ex.Message);
         }
         finally
         {
-            certificate?.Dispose();
-
-            _busy = false;
-
+            _ipVerifyQueued = false;
+            _ipVerifyBusy = false;
+            _ipVerifyCts?.Dispose();
+            _ipVerifyCts = null;
             if (!IsDisposed && !_isClosing)
             {
-                _serverButton.Enabled = true;
                 UpdateActionLock();
             }
         }
+
+        if (summary != null && !_isClosing && !IsDisposed)
+        {
+            AfterAddressBookAutoUpdate(summary);
+        }
     }
 
-    private CanonAdminCredentials? CurrentCanonAdminCredentials()
+    private void AfterAddressBookAutoUpdate(AddressBookUpdateRunSummary summary)
     {
-        var login = _canonAdminBox.Text.Trim();
-        var password = _canonAdminPasswordBox.Text;
-        if (login.Length <= 0 || password.Length <= 0)
+        if (summary.Failed.Count > 0)
         {
-            return null;
+            var failedTitle = summary.Failed.Count == 1 ? summary.Failed[0] : $"Canon 복합기 {summary.Failed.Count}대";
+            var updatedNote = summary.Updated.Count > 0 ? $"(자동 수정 완료 {summary.Updated.Count}대)\n" : "";
+            _tray.ShowBalloon(updatedNote + failedTitle + " 스캔 주소 자동수정에 실패했습니다.\nCyvaza Canon Connect에서 확인해주세요.", ToolTipIcon.Warning);
+        }
+        else if (summary.Updated.Count == 1)
+        {
+            _tray.ShowBalloon("PC IP 변경으로 " + summary.Updated[0] + "의 스캔 주소를 자동 수정했습니다.", ToolTipIcon.Info);
+        }
+        else if (summary.Updated.Count > 1)
+        {
+            _tray.ShowBalloon($"PC IP 변경에 따라 Canon 복합기 {summary.Updated.Count}대의 스캔 주소를 자동 수정했습니다.", ToolTipIcon.Info);
         }
 
-        return new CanonAdminCredentials(login, password);
-    }
-
-    private void ApplyPendingAddressBookResult(
-        PendingAddressBookUpdate before,
-        PendingAddressBookUpdate after,
-        string syncLog)
-    {
-        var pending = _saved.PendingAddressBookUpdates ??= new List<PendingAddressBookUpdate>();
-        var index = pending.IndexOf(before);
-        if (index < 0)
+        if (summary.IpChanged)
         {
-            return;
-        }
-
-        pending[index] = after;
-
-        if (after.Status == PendingAddressBookUpdateStatus.Updated
-            && before.Status != PendingAddressBookUpdateStatus.Updated)
-        {
-            var registration = _saved.FindRegistration(after.CopierIp, after.AddressBookName);
-            if (registration is not null && registration.RegisteredPcIp == after.OldPcIp)
+            // PC IP가 또 바뀌었을 수 있으니, 최신 IP로 복합기 연결을 다시 확인합니다.
+            var confirmed = _ipMonitor?.Confirmed;
+            if (confirmed != null)
             {
-                var updated = registration with
+                var now = ScanNetworkLocator.Resolve(_saved.PcIp, _saved.AdapterId);
+                if (now?.Ip == confirmed.Ip)
                 {
-                    RegisteredPcIp = after.NewPcIp,
-                    RegisteredUrl = string.IsNullOrEmpty(after.CurrentUrl) ? after.NewUrl : after.CurrentUrl,
-                    LastSuccessAt = DateTimeOffset.Now
-                };
-                RecordAddressBookRegistration(updated);
-                AppendLog(syncLog);
-                return;
+                    OnScanIpConfirmed(confirmed, null);
+                }
             }
         }
-
-        TrySaveSettings();
-        UpdateIpChangeNotice();
+        else if (summary.RetryLater)
+        {
+            ScheduleAddressBookRetry();
+        }
     }
 
-    private void FitFormTable()
+    private async void ScheduleAddressBookRetry()
     {
-        var width = _body.ClientSize.Width - 56;
-        if (width <= 200)
+        if (_ipRetryScheduled) return;
+
+        _ipRetryScheduled = true;
+        try
+        {
+            await Task.Delay(PendingAddressBookUpdater.RetryInterval);
+        }
+        finally
+        {
+            _ipRetryScheduled = false;
+        }
+
+        if (_isClosing || IsDisposed)
         {
             return;
         }
 
-        _formTable.MinimumSize = new Size(width, 0);
-        _formTable.MaximumSize = new Size(width, 0);
-        _formTable.Width = width;
+        if ((_saved.PendingAddressBookUpdates ?? []).Any(i => PendingAddressBookUpdater.WhyNotEligible(i) == null))
+        {
+            _ = VerifyPendingAddressBookUpdatesAsync();
+        }
     }
 
-    public void ReportError(Exception ex)
+    private async Task<string?> CheckScanServerForAutoUpdateAsync(string newIp, string newUrl, CancellationToken ct)
     {
-        var message = string.IsNullOrWhiteSpace(ex.Message) ? ex.GetType().Name : ex.Message;
-        if (IsDisposed)
+        if (!_server.IsRunning || !_serverReady)
         {
-            return;
+            return "스캔 서버가 실행 중이 아닙니다.";
         }
 
-        if (InvokeRequired)
+        // 실행 중인 서버의 실제 설정(포트/HTTPS)과 새 주소를 비교합니다.
+        if (!int.TryParse(_portBox.Text.Trim(), out var port))
         {
-            BeginInvoke(new Action(() => AppendLog("오류: " + message)));
-            return;
+            return "스캔 서버 포트를 확인할 수 없습니다.";
         }
 
-        AppendLog("오류: " + message);
-    }
-
-    private void BuildUi(ScanSettings initial)
-    {
-        // ── 헤더 (최상단 네이비 배너) ──
-        var header = new Panel
+        if (!Uri.TryCreate(newUrl, UriKind.Absolute, out var newUri))
         {
-            Dock = DockStyle.Top,
-            Height = 88,
-            BackColor = Color.FromArgb(18, 58, 112)
-        };
-        header.Controls.Add(new Label
-        {
-            Text = "Print & Scan Connect",
-            UseMnemonic = false,
-            ForeColor = Color.White,
-            Font = new Font("Malgun Gothic", 18F, FontStyle.Bold),
-            AutoSize = true,
-            Location = new Point(28, 18),
-            BackColor = Color.Transparent
-        });
-        header.Controls.Add(new Label
-        {
-            Text = "Canon Printer & Scan Setup",
-            UseMnemonic = false,
-            ForeColor = Color.FromArgb(198, 216, 240),
-            Font = new Font("Malgun Gothic", 10.5F),
-            AutoSize = true,
-            Location = new Point(30, 56),
-            BackColor = Color.Transparent
-        });
-
-        // ── 로그 패널 (하단) ──
-        var logPanel = new Panel
-        {
-            Dock = DockStyle.Bottom,
-            Height = 156,
-            Padding = new Padding(28, 0, 28, 16),
-            BackColor = Color.FromArgb(244, 247, 251)
-        };
-        _logBox.Multiline = true;
-        _logBox.ReadOnly = true;
-        _logBox.ScrollBars = ScrollBars.Vertical;
-        _logBox.BorderStyle = BorderStyle.FixedSingle;
-        _logBox.BackColor = Color.White;
-        _logBox.Dock = DockStyle.Fill;
-        _logBox.Font = new Font("Malgun Gothic", 9F);
-        _logBox.Margin = new Padding(0, 4, 0, 0);
-        logPanel.Controls.Add(_logBox);
-        logPanel.Controls.Add(new Label
-        {
-            Text = "로그",
-            Dock = DockStyle.Top,
-            Height = 26,
-            Font = new Font(Font, FontStyle.Bold),
-            ForeColor = Color.FromArgb(35, 48, 66)
-        });
-
-        // ── 본문 (핵심 UI만) ──
-        _body.Dock = DockStyle.Fill;
-        _body.AutoScroll = true;
-        _body.BackColor = Color.FromArgb(244, 247, 251);
-        _formTable.AutoSize = true;
-        _formTable.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        _formTable.ColumnCount = 1;
-        _formTable.Margin = new Padding(0);
-        _formTable.Location = new Point(28, 8);
-        _formTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        _body.Controls.Add(_formTable);
-        _body.Resize += (_, _) => FitFormTable();
-
-        BuildBasicSection();
-        BuildAdvancedSection(initial);
-
-        Controls.Add(_body);
-        Controls.Add(logPanel);
-        Controls.Add(header);
-
-        FitFormTable();
-
-        LoadNetwork();
-        SuggestAddressBookName();
-        RefreshPreview();
-        UpdateStatus();
-        ApplyInputLock(false);
-    }
-
-    // ── 기본 설정 ────────────────────────────────
-    private void BuildBasicSection()
-    {
-        ConfigureCombo(_ipCombo);
-        _ipCombo.SelectedIndexChanged += (_, _) =>
-        {
-            RefreshPreview();
-            UpdateStatus();
-            SuggestAddressBookName();
-            UpdateIpChangeNotice();
-        };
-
-        _ipChangeNotice.AutoSize = false;
-        _ipChangeNotice.TextAlign = ContentAlignment.MiddleLeft;
-        _ipChangeNotice.BackColor = Color.FromArgb(255, 244, 222);
-        _ipChangeNotice.ForeColor = Color.FromArgb(150, 90, 10);
-        _ipChangeNotice.Font = new Font("Malgun Gothic", 9.5f, FontStyle.Bold);
-        _ipChangeNotice.Padding = new Padding(10, 0, 6, 0);
-        _ipChangeNotice.Margin = new Padding(0, 6, 0, 2);
-        _ipChangeNotice.Visible = false;
-        _ipChangeRow = AddControl(_formTable, _ipChangeNotice, 0);
-
-        _canonIpBox.PlaceholderText = "예: 192.168.0.35";
-        _canonIpBox.TextChanged += OnCanonIpTextChanged;
-        _ipProbeTimer.Tick += OnIpProbeTimerTick;
-        _discoverButton.Text = "자동 검색";
-
-        var card = BuildDeviceCard();
-        card.Margin = new Padding(0, 8, 0, 6);
-        _cardRow = AddControl(_formTable, card, CardHeight(0));
-        SetDeviceCard(null, "", "복합기 IP를 자동으로 찾거나 아래에 직접 입력하세요.", Color.FromArgb(100, 110, 124));
-
-        var printerNameRowStart = _formTable.RowCount;
-        AddEmphasisCaption(_formTable, "프린터 이름", "이 컴퓨터에 설치될 프린터 이름을 지정합니다.", 8);
-        _printerNameBox.PlaceholderText = DefaultPrinterName;
-        SetSuggestedPrinterName(DefaultPrinterName);
-        _printerNameBox.TextChanged += (_, _) =>
-        {
-            if (!_settingPrinterName)
-            {
-                _printerNameEdited = _printerNameBox.Text.Trim().Length > 0;
-            }
-        };
-        AddControl(_formTable, _printerNameBox, DeviceRowHeight);
-        if (!_features.DriverEnabled)
-        {
-            HideRows(_formTable, printerNameRowStart, _formTable.RowCount);
+            return "새 주소를 해석할 수 없습니다.";
         }
 
-        var addressBookRowStart = _formTable.RowCount;
-        AddEmphasisCaption(_formTable, "주소록 명칭", "복합기 스캔 주소록에 표시될 이름을 지정합니다.", 4);
-        _canonNameBox.PlaceholderText = "예: 교무실 PC";
-        _canonNameBox.MaxLength = 16; // 지침 #12 — 주소록 명칭 최대 16자
-        _canonNameBox.TextChanged += (_, _) =>
+        var expectedScheme = _saved.UseHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
+        if (newUri.Scheme != expectedScheme || newUri.Port != port)
         {
-            if (!_settingAddressBookName)
-            {
-                _addressBookNameEdited = _canonNameBox.Text.Trim().Length > 0;
-            }
-        };
-        AddControl(_formTable, _canonNameBox, DeviceRowHeight);
-        if (!_features.ScanEnabled)
-        {
-            HideRows(_formTable, addressBookRowStart, _formTable.RowCount);
+            return $"주소록 주소({newUri.Scheme}, 포트 {newUri.Port})가 현재 스캔 서버({expectedScheme}, 포트 {port})와 다릅니다.";
         }
 
-        // ── 설치 항목 체크박스 ──
-        var installRowStart = _formTable.RowCount;
-        AddCaption(_formTable, "설치 항목");
-        _installPrinterCheck.Text = "프린터 설치";
-        _setDefaultPrinterCheck.Text = "기본 프린터로 설정";
-        _installScanCheck.Text = "스캔 설정 (스캔 서버 + 복합기 주소록 등록)";
-        foreach (var check in new[] { _installPrinterCheck, _setDefaultPrinterCheck, _installScanCheck })
-        {
-            check.Checked = true; // 지침: 기본은 모두 체크
-            check.AutoSize = true;
-            check.Margin = new Padding(0, 4, 20, 0);
-        }
-        _installPrinterCheck.CheckedChanged += (_, _) => UpdateActionLock();
-        var printerChecks = new FlowLayoutPanel
-        {
-            FlowDirection = FlowDirection.LeftToRight,
-            WrapContents = false,
-            Dock = DockStyle.Fill,
-            Margin = new Padding(0, 2, 0, 0)
-        };
-        printerChecks.Controls.Add(_installPrinterCheck);
-        printerChecks.Controls.Add(_setDefaultPrinterCheck);
-        AddControl(_formTable, printerChecks, 30);
+        _certificateRefresher ??= new ScanServerCertificateRefresher(
+            ScanServerProbe.ProbeAsync,
+            () => ScanNetworkLocator.Resolve(_saved.PcIp, _saved.AdapterId)?.Ip,
+            RefreshHttpsCertificateForCurrentIpAsync,
+            AppendLog);
 
-        var scanCheckPanel = new FlowLayoutPanel
-        {
-            FlowDirection = FlowDirection.LeftToRight,
-            WrapContents = false,
-            Dock = DockStyle.Fill,
-            Margin = new Padding(0, 0, 0, 2)
-        };
-        scanCheckPanel.Controls.Add(_installScanCheck);
-        AddControl(_formTable, scanCheckPanel, 30);
-        if (!_features.IsFull)
-        {
-            HideRows(_formTable, installRowStart, _formTable.RowCount);
-        }
-
-        // ── 개별 실행 버튼 (버튼 간 여백을 동일하게, 에디션에 맞는 것만 노출) ──
-        var actionButtons = new TableLayoutPanel
-        {
-            ColumnCount = 5,
-            RowCount = 1,
-            Dock = DockStyle.Fill,
-            Margin = new Padding(0, 10, 0, 4)
-        };
-        actionButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.34f));
-        actionButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 10));
-        actionButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33f));
-        actionButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 10));
-        actionButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33f));
-        actionButtons.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-
-        StyleSecondary(_printerOnlyButton, OnPrinterOnlyClick);
-        _printerOnlyButton.Text = "프린터만 설치";
-        StyleSecondary(_scanOnlyButton, OnScanOnlyClick);
-        _scanOnlyButton.Text = "스캔 설정만";
-        StyleSecondary(_oneClickButton, OnOneClickClick);
-        _oneClickButton.Text = "원클릭 설치\n프린터·스캔 한번에";
-        var visibleButtons = new List<Button>();
-        if (_features.DriverEnabled) visibleButtons.Add(_printerOnlyButton);
-        if (_features.ScanEnabled) visibleButtons.Add(_scanOnlyButton);
-        if (_features.IsFull) visibleButtons.Add(_oneClickButton);
-        var buttonColumn = 0;
-        foreach (var button in visibleButtons)
-        {
-            button.Dock = DockStyle.Fill;
-            button.Margin = Padding.Empty;
-            button.Font = new Font("Malgun Gothic", 9.5F, FontStyle.Bold);
-            actionButtons.Controls.Add(button, buttonColumn, 0);
-            if (visibleButtons.Count == 1)
-            {
-                actionButtons.SetColumnSpan(button, actionButtons.ColumnCount);
-            }
-            buttonColumn += 2;
-        }
-        AddControl(_formTable, actionButtons, 52);
-
-        // "진행 중" 표시 (배치·단건 설치 모두 — 끝나면 초기화)
-        _batchProgress.AutoSize = false;
-        _batchProgress.UseMnemonic = false;
-        _batchProgress.BackColor = Color.White;
-        _batchProgress.ForeColor = Color.FromArgb(35, 48, 66);
-        _batchProgress.Font = new Font("Malgun Gothic", 9.5F);
-        _batchProgress.Padding = new Padding(12, 8, 8, 6);
-        _batchProgress.Margin = new Padding(0, 2, 0, 4);
-        _batchProgress.Visible = false;
-        _batchProgressRow = AddControl(_formTable, _batchProgress, 0);
-
-        // ── 하단 상태 라인: 설치 상태(좌) + 서버 주소(좌) + 보조 서버 버튼(우) ──
-        var basicStatusRow = new TableLayoutPanel
-        {
-            ColumnCount = 2,
-            RowCount = 2,
-            Dock = DockStyle.Fill,
-            Margin = new Padding(0, 4, 0, 2)
-        };
-        basicStatusRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        basicStatusRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
-        basicStatusRow.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-        basicStatusRow.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-
-        ConfigureStatus(_basicStatus);
-        _basicStatus.Font = new Font("Malgun Gothic", 10F, FontStyle.Bold);
-        _basicStatus.Dock = DockStyle.Fill;
-        _serverAddressLabel.AutoSize = false;
-        _serverAddressLabel.AutoEllipsis = true;
-        _serverAddressLabel.UseMnemonic = false;
-        _serverAddressLabel.Dock = DockStyle.Fill;
-        _serverAddressLabel.Margin = new Padding(0);
-        _serverAddressLabel.TextAlign = ContentAlignment.MiddleLeft;
-        _serverAddressLabel.Font = new Font("Malgun Gothic", 9F);
-        _serverAddressLabel.ForeColor = Color.FromArgb(100, 110, 124);
-        StyleSecondary(_serverOnlyButton, OnServerOnlyClick);
-        _serverOnlyButton.Text = "스캔 서버만 실행";
-        _serverOnlyButton.Dock = DockStyle.Fill;
-        _serverOnlyButton.Margin = new Padding(0, 7, 0, 7);
-
-        basicStatusRow.Controls.Add(_basicStatus, 0, 0);
-        basicStatusRow.Controls.Add(_serverAddressLabel, 0, 1);
-        basicStatusRow.Controls.Add(_serverOnlyButton, 1, 0);
-        basicStatusRow.SetRowSpan(_serverOnlyButton, 2);
-        var basicStatusRowStyle = AddControl(_formTable, basicStatusRow, 48);
-        if (!_features.ScanEnabled)
-        {
-            basicStatusRow.Visible = false;
-            basicStatusRowStyle.Height = 0;
-        }
-
-        _pcInfoLabel.AutoSize = false;
-        _pcInfoLabel.TextAlign = ContentAlignment.MiddleLeft;
-        _pcInfoLabel.ForeColor = Color.FromArgb(130, 136, 146);
-        _pcInfoLabel.Font = new Font("Malgun Gothic", 8.75F);
-        _pcInfoLabel.Margin = new Padding(0);
-        AddControl(_formTable, _pcInfoLabel, 20);
-
-        // ── 고급 설정 (기본 숨김) ──
-        _advancedToggle.FlatStyle = FlatStyle.Flat;
-        _advancedToggle.FlatAppearance.BorderSize = 0;
-        _advancedToggle.FlatAppearance.MouseOverBackColor = Color.FromArgb(232, 238, 246);
-        _advancedToggle.BackColor = Color.Transparent;
-        _advancedToggle.ForeColor = Color.FromArgb(18, 58, 112);
-        _advancedToggle.Font = new Font("Malgun Gothic", 9.5F, FontStyle.Bold);
-        _advancedToggle.TextAlign = ContentAlignment.MiddleLeft;
-        _advancedToggle.Cursor = Cursors.Hand;
-        _advancedToggle.Text = "고급 설정 ▼";
-        _advancedToggle.Margin = new Padding(0, 10, 0, 0);
-        _advancedToggle.Click += (_, _) =>
-        {
-            _advancedTable.Visible = !_advancedTable.Visible;
-            _advancedToggle.Text = _advancedTable.Visible ? "고급 설정 ▲" : "고급 설정 ▼";
-        };
-        AddControl(_formTable, _advancedToggle, 30);
-
-        _advancedTable.AutoSize = true;
-        _advancedTable.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        _advancedTable.ColumnCount = 1;
-        _advancedTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        _advancedTable.Margin = new Padding(0, 0, 0, 8);
-        _advancedTable.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-        _advancedTable.Visible = false;
-        var advancedRowIndex = _formTable.RowCount++;
-        _formTable.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        _formTable.Controls.Add(_advancedTable, 0, advancedRowIndex);
+        var result = await _certificateRefresher.EnsureReadyAsync(newIp, port, _saved.UseHttps, ct);
+        _certificateIpChanged = _certificateRefresher.LastIpChanged;
+        return result;
     }
 }
