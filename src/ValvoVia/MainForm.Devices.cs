@@ -317,7 +317,7 @@ public sealed partial class MainForm : Form
         {
             using var border = new Pen(Color.FromArgb(176, 196, 222));
             e.Graphics.DrawRectangle(border, 0, 0, card.Width - 1, card.Height - 1);
-            using var accent = new SolidBrush(Color.FromArgb(16, 110, 190));
+            using var accent = new SolidBrush(CardBlue);
             e.Graphics.FillRectangle(accent, 0, 0, 5, card.Height);
         };
         card.Resize += (_, _) => card.Invalidate();
@@ -610,7 +610,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        var scroll = count > 2;
+        var scroll = count > MaxVisibleDeviceRows;
         if (_deviceListPanel.AutoScroll != scroll)
         {
             _deviceListPanel.AutoScroll = scroll;

@@ -122,7 +122,7 @@ public sealed partial class MainForm : Form
 
             // Apply the default printer ONCE for the whole batch to the last successfully
             // installed printer (the most recently added one), never per device.
-            var espWarningMark = _warningLogCount;
+            var defaultPrinterWarningMark = _warningLogCount;
             if (setDefault && !_isClosing)
             {
                 var defaultTarget = results.LastOrDefault(r => r.PrinterOk == true);
@@ -133,7 +133,7 @@ public sealed partial class MainForm : Form
             }
 
             var allSucceeded = succeeded == total;
-            bool attention = warningDelta > 0 || _warningLogCount != espWarningMark || FirewallNeedsAttention;
+            bool attention = warningDelta > 0 || _warningLogCount != defaultPrinterWarningMark || FirewallNeedsAttention;
             outcome = allSucceeded && !attention
                 ? InstallOutcome.Success
                 : results.Any(r => r.PrinterOk == true || r.ScanOk == true) || attention
@@ -253,7 +253,7 @@ public sealed partial class MainForm : Form
     {
         // Two devices sharing a model get IP-suffixed names so they can never collide, and an
         // individual already-used name is then cleared by ResolveAvailablePrinterNameAsync.
-        var baseName = device.DisplayModel ?? "캐논 컬러복사기";
+        var baseName = device.DisplayModel ?? DefaultPrinterName;
         if (modelCounts.TryGetValue(baseName, out var modelCount) && modelCount > 1)
         {
             var lastOctet = device.Ip[(device.Ip.LastIndexOf('.') + 1)..];
@@ -308,7 +308,7 @@ public sealed partial class MainForm : Form
         _batchProgress.Visible = visible;
         if (_batchProgressRow is not null)
         {
-            _batchProgressRow.Height = (float)(visible ? 22 + lines.Count * 20 : 0);
+            _batchProgressRow.Height = visible ? 22 + lines.Count * 20 : 0;
         }
     }
 

@@ -303,7 +303,7 @@ public sealed partial class MainForm : Form
         var card = BuildDeviceCard();
         card.Margin = new Padding(0, 8, 0, 6);
         _cardRow = AddControl(_formTable, card, CardHeight(0));
-        SetDeviceCard(null, "", "복합기 IP를 자동으로 찾거나 아래에 직접 입력하세요.", Color.FromArgb(100, 110, 124));
+        SetDeviceCard(null, "", "복합기 IP를 자동으로 찾거나 아래에 직접 입력하세요.", CardGray);
 
         var printerNameRowStart = _formTable.RowCount;
         AddEmphasisCaption(_formTable, "프린터 이름", "이 컴퓨터에 설치될 프린터 이름을 지정합니다.", 8);
@@ -325,7 +325,7 @@ public sealed partial class MainForm : Form
         var addressBookRowStart = _formTable.RowCount;
         AddEmphasisCaption(_formTable, "주소록 명칭", "복합기 스캔 주소록에 표시될 이름을 지정합니다.", 4);
         _canonNameBox.PlaceholderText = "예: 교무실 PC";
-        _canonNameBox.MaxLength = 16; // 지침 #12 — 주소록 명칭 최대 16자
+        _canonNameBox.MaxLength = 16; // 주소록 명칭 최대 16자
         _canonNameBox.TextChanged += (_, _) =>
         {
             if (!_settingAddressBookName)
@@ -347,7 +347,7 @@ public sealed partial class MainForm : Form
         _installScanCheck.Text = "스캔 설정 (스캔 서버 + 복합기 주소록 등록)";
         foreach (var check in new[] { _installPrinterCheck, _setDefaultPrinterCheck, _installScanCheck })
         {
-            check.Checked = true; // 지침: 기본은 모두 체크
+            check.Checked = true; // 기본은 모두 체크
             check.AutoSize = true;
             check.Margin = new Padding(0, 4, 20, 0);
         }
@@ -397,7 +397,7 @@ public sealed partial class MainForm : Form
         StyleSecondary(_scanOnlyButton, OnScanOnlyClick);
         _scanOnlyButton.Text = "스캔 설정만";
         StyleSecondary(_oneClickButton, OnOneClickClick);
-        _oneClickButton.Text = "원클릭 설치\n프린터·스캔 한번에";
+        _oneClickButton.Text = OneClickButtonText;
         var visibleButtons = new List<Button>();
         if (_features.DriverEnabled) visibleButtons.Add(_printerOnlyButton);
         if (_features.ScanEnabled) visibleButtons.Add(_scanOnlyButton);

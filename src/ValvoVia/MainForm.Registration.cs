@@ -9,7 +9,7 @@ namespace ValvoVia;
 /// <summary>대성OA Canon Connect 메인 창. Canon 백그라운드 등록·진단 흐름을 조율한다.</summary>
 public sealed partial class MainForm : Form
 {
-    /// <summary>일괄 진단의 장비 1대 결과. AllOk = 프린터와 스캔 중 실패한 항목이 없음.</summary>
+    /// <summary>일괄 설치의 장비 1대 결과. AllOk = 프린터와 스캔 중 실패한 항목이 없음.</summary>
     private sealed record BatchDeviceResult(string Ip, string Model, string PrinterName,
         bool? PrinterOk, string PrinterText, bool? ScanOk, string ScanText)
     {
@@ -74,7 +74,7 @@ public sealed partial class MainForm : Form
             resultText = "주소록 등록 취소";
             if (!_isClosing) AppendLog("주소록 자동 등록이 취소되었습니다.");
         }
-        catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+        catch (WebView2RuntimeNotFoundException)
         {
             resultText = "주소록 실패 (WebView2 런타임 없음)";
             AppendLog("오류: Microsoft Edge WebView2 런타임이 필요합니다.");

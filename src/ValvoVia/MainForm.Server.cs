@@ -5,7 +5,6 @@ namespace ValvoVia
 {
     public sealed partial class MainForm : Form
     {
-        /// <summary>체크된 행의 복합기(여러 대 설치 대상)</summary>
         private void UpdateSelectionSummary()
         {
             int selected = _deviceRows.Count(r => r.Check.Checked);
@@ -14,6 +13,7 @@ namespace ValvoVia
             _selectedCountLabel.Text = $"선택 {selected}대";
         }
 
+        /// <summary>체크된 행의 복합기(여러 대 설치 대상)</summary>
         private List<CanonDevice> CheckedDevices() =>
             _deviceRows.Where(r => r.Check.Checked).Select(r => r.Device).ToList();
 
@@ -45,7 +45,7 @@ namespace ValvoVia
         private void SetDeviceCard(string? model, string detail, string status, Color statusColor)
         {
             _cardModel.Text = model ?? "복합기를 선택하세요";
-            _cardModel.ForeColor = model is null ? CardGray : Color.FromArgb(18, 58, 112);
+            _cardModel.ForeColor = model is null ? CardGray : CardNavy;
             _cardDetail.Text = detail;
             SetDeviceStatus(status, statusColor);
         }
@@ -60,7 +60,7 @@ namespace ValvoVia
         {
             int count = _deviceRows.Count;
             bool multiple = count > 1;
-            int visibleRows = multiple ? Math.Min(count, 2) : 0;
+            int visibleRows = multiple ? Math.Min(count, MaxVisibleDeviceRows) : 0;
 
             _selectPanel.Visible = multiple;
             _selectedCaption.Visible = multiple;
@@ -276,7 +276,7 @@ namespace ValvoVia
         {
             try
             {
-                string text = BuildAddressBookText(maskPassword: true);   // ★ [보안] 클립보드에는 비밀번호 제외
+                string text = BuildAddressBookText(maskPassword: true);   // 클립보드에는 비밀번호 제외
                 Clipboard.SetText(text);
                 AppendLog("주소록 정보를 복사했습니다.");
             }
@@ -384,7 +384,7 @@ namespace ValvoVia
                 MessageBox.Show(
                     this,
                     "설치가 진행 중입니다.\n완료된 뒤 프로그램을 종료해주세요.",
-                    "ELRONO Canon Connect", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    TrayController.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
@@ -411,7 +411,7 @@ namespace ValvoVia
                     MessageBox.Show(
                         this,
                         "설치가 진행 중입니다.\n완료된 뒤 프로그램을 종료해주세요.",
-                        "ELRONO Canon Connect", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        TrayController.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
             }
@@ -619,7 +619,7 @@ namespace ValvoVia
                 _saved.UseHttps = settings.UseHttps;
                 _saved.Port = settings.Port;
                 _saved.User = settings.User;
-                _saved.ProtectedPassword = ValvoVia.Services.AppSettingsStore.Protect(settings.Password);
+                _saved.ProtectedPassword = AppSettingsStore.Protect(settings.Password);
                 _saved.PcIp = SelectedIp();
                 _saved.AdapterId = NetworkAdapterLocator.FindAdapterId(_saved.PcIp) ?? _saved.AdapterId;
                 _saved.CreateDesktopShortcut = _desktopShortcutCheck.Checked;
@@ -633,7 +633,7 @@ namespace ValvoVia
         {
             try
             {
-                ValvoVia.Services.AppSettingsStore.Save(_saved);
+                AppSettingsStore.Save(_saved);
             }
             catch (Exception ex) { AppendLog($"참고: 설정 파일을 저장하지 못했습니다. {ex.Message}"); }
         }
@@ -652,7 +652,7 @@ namespace ValvoVia
                     {
                         AutoStartChange.Created => "✓ Windows 로그인 시 자동 실행 등록 (작업 스케줄러: ValvoVia)",
                         AutoStartChange.Updated => "✓ Windows 자동 실행 작업 갱신 (작업 스케줄러: ValvoVia)",
-                        _ => $"✓ Windows 자동 실행 확인 (변경 없음)"
+                        _ => "✓ Windows 자동 실행 확인 (변경 없음)"
                     };
                     AppendLog(text);
                 }

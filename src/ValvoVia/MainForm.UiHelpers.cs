@@ -238,7 +238,7 @@ public sealed partial class MainForm : Form
             : _serverReady ? "●  스캔 서버 실행 중" : "○  스캔 서버 대기";
         _basicStatus.ForeColor = firewallAttention
             ? WarningStatusColor
-            : _serverReady ? Color.FromArgb(16, 140, 72) : Color.FromArgb(100, 110, 124);
+            : _serverReady ? CardGreen : CardGray;
         _serverAddressLabel.Text = _serverReady ? ServerAddress() : "원클릭 설치 시 자동으로 시작됩니다.";
         _serverOnlyButton.Text = _serverReady ? "스캔 서버 다시 시작" : "스캔 서버만 실행";
         _pcInfoLabel.Text = "이 PC IP: " + SelectedIp() + "   ·   변경은 고급 설정 > 네트워크";
@@ -299,7 +299,7 @@ public sealed partial class MainForm : Form
     private static void SetCheck(Label label, string text, bool ready)
     {
         label.Text = (ready ? "✓  " : "○  ") + text;
-        label.ForeColor = ready ? Color.FromArgb(16, 140, 72) : Color.FromArgb(130, 136, 146);
+        label.ForeColor = ready ? CardGreen : Color.FromArgb(130, 136, 146);
     }
 
     private static void SetWarning(Label label, string text)
@@ -506,5 +506,5 @@ public sealed partial class MainForm : Form
 
     private sealed record DeviceRow(CanonDevice Device, CheckBox Check, Control Panel);
 
-    private sealed partial record StepOutcome(bool Ok, string Text);
+    private sealed record StepOutcome(bool Ok, string Text);
 }

@@ -122,7 +122,7 @@ public sealed partial class MainForm : Form
     private readonly RadioButton _scanWebDavRadio = new();
     private readonly RadioButton _scanFtpRadio = new();
     private readonly System.Windows.Forms.Timer _ipProbeTimer = new() { Interval = 700 };
-    private string _printerNameAutoBase = "캐논 컬러복사기";
+    private string _printerNameAutoBase = DefaultPrinterName;
     private readonly Panel _body = new();
     private readonly TableLayoutPanel _formTable = new();
     private readonly Icon _appIcon = TrayController.CreateAppIcon();

@@ -81,7 +81,7 @@ public sealed class TrayController : IDisposable
         _warningItem.Text = warning is null ? "" : "⚠ " + warning;
         _warningItem.Visible = warning is not null;
 
-        var tooltip = "ELRONO Canon Connect\n" + (running.Length > 0
+        var tooltip = AppTitle + "\n" + (running.Length > 0
             ? "스캔 서버 실행 중\n" + running[0].Address
             : "스캔 서버 중지");
         _icon.Text = tooltip.Length > 127 ? tooltip[..127] : tooltip;
