@@ -83,7 +83,7 @@ public static class DiagnosticsSanitizer
                 if (child is JsonValue scalar && scalar.TryGetValue<string>(out var sv))
                 {
                     var masked = SanitizeText(sv, secrets);
-                    if (!ReferenceEquals(masked, sv) && masked != sv) obj[key] = masked;
+                    if (masked != sv) obj[key] = masked;
                     continue;
                 }
                 Walk(child, secrets);
