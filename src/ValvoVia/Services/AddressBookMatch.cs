@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ValvoVia.Automation;
 
 namespace ValvoVia.Services;
 
@@ -92,10 +93,10 @@ public static class AddressBookMatcher
     {
         if (cells.Count <= NameCell)
         {
-            return cells.Any(c => c.Trim() == "미등록");
+            return cells.Any(c => c.Trim() == CanonRemoteUiSelectors.EmptySlotText);
         }
 
-        if (cells[NameCell].Trim() == "미등록"
+        if (cells[NameCell].Trim() == CanonRemoteUiSelectors.EmptySlotText
             && (cells.Count <= OneTouchNameCell || cells[OneTouchNameCell].Trim().Length == 0))
         {
             return cells.Count <= HostCell || cells[HostCell].Trim().Length == 0;

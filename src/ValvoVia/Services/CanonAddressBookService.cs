@@ -190,11 +190,12 @@ public sealed class CanonAddressBookService
             {
                 continue;
             }
-            if (row.Count <= 5)
+            if (row.Count <= AddressBookMatcher.HostCell)
             {
                 return new SameNameScan([], [], $"원터치 목록 행의 칸 수가 예상(6칸)과 다릅니다({row.Count}칸).");
             }
-            var slot = new AddressBookSlotInfo(row[1].Trim(), row[3].Trim(), row[4].Trim(), row[5].Trim());
+            var slot = new AddressBookSlotInfo(row[AddressBookMatcher.NumberCell].Trim(), row[AddressBookMatcher.NameCell].Trim(),
+                row[AddressBookMatcher.OneTouchNameCell].Trim(), row[AddressBookMatcher.HostCell].Trim());
             if (SameText(slot.Name, entry.Name))
             {
                 nameMatches.Add(slot);
@@ -299,9 +300,9 @@ public sealed class CanonAddressBookService
 
         // 파일 수신인의 프로토콜 값: FTP(6)/SMB(7)/WebDAV(12).
         var protocol = form.Protocol?.Trim();
-        bool isWebDav = string.Equals(protocol, "12", StringComparison.Ordinal);
-        bool isFtp = string.Equals(protocol, "6", StringComparison.Ordinal);
-        bool isSmb = string.Equals(protocol, "7", StringComparison.Ordinal);
+        bool isWebDav = string.Equals(protocol, CanonAddressBookEditSelectors.ProtocolWebDav, StringComparison.Ordinal);
+        bool isFtp = string.Equals(protocol, CanonAddressBookEditSelectors.ProtocolFtp, StringComparison.Ordinal);
+        bool isSmb = string.Equals(protocol, CanonAddressBookEditSelectors.ProtocolSmb, StringComparison.Ordinal);
 
         await ReturnToListAsync(ui, remote, number, ct);
 
@@ -337,9 +338,9 @@ public sealed class CanonAddressBookService
         {
             return $"주소록 명칭이 비었거나 {MaxNameLength}자를 넘습니다.";
         }
-        if (entry.OneTouchName.Trim().Length == 0 || entry.OneTouchName.Length > 16)
+        if (entry.OneTouchName.Trim().Length == 0 || entry.OneTouchName.Length > CanonAddressBookEntry.MaxOneTouchNameLength)
         {
-            return $"원터치 명칭이 비었거나 {16}자를 넘습니다.";
+            return $"원터치 명칭이 비었거나 {CanonAddressBookEntry.MaxOneTouchNameLength}자를 넘습니다.";
         }
         if (!Uri.TryCreate(entry.HostUrl, UriKind.Absolute, out var uri)
             || uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps
@@ -520,20 +521,21 @@ public sealed class CanonAddressBookService
         && row.SubmitArgs[0] == number && RadioIs(row, number);
 
     private static AddressBookSlotInfo? SlotInfoOf(RemoteUiSlotRow row) =>
-        row.Cells.Count <= 5 ? null
-            : new AddressBookSlotInfo(row.Cells[1].Trim(), row.Cells[3].Trim(), row.Cells[4].Trim(), row.Cells[5].Trim());
+        row.Cells.Count <= AddressBookMatcher.HostCell ? null
+            : new AddressBookSlotInfo(row.Cells[AddressBookMatcher.NumberCell].Trim(), row.Cells[AddressBookMatcher.NameCell].Trim(),
+                row.Cells[AddressBookMatcher.OneTouchNameCell].Trim(), row.Cells[AddressBookMatcher.HostCell].Trim());
 
     // 클릭 직전 번호+명칭+원터치명+호스트가 처음 확인한 값과 같은지 확인한다.
     private static bool CellsMatch(RemoteUiSlotRow row, AddressBookSlotInfo expected)
     {
-        if (row.Cells.Count <= 5)
+        if (row.Cells.Count <= AddressBookMatcher.HostCell)
         {
             return false;
         }
-        return string.Equals(row.Cells[1].Trim(), expected.Number, StringComparison.Ordinal)
-            && string.Equals(row.Cells[3].Trim(), expected.Name, StringComparison.Ordinal)
-            && string.Equals(row.Cells[4].Trim(), expected.OneTouchName, StringComparison.Ordinal)
-            && string.Equals(row.Cells[5].Trim(), expected.Host, StringComparison.Ordinal);
+        return string.Equals(row.Cells[AddressBookMatcher.NumberCell].Trim(), expected.Number, StringComparison.Ordinal)
+            && string.Equals(row.Cells[AddressBookMatcher.NameCell].Trim(), expected.Name, StringComparison.Ordinal)
+            && string.Equals(row.Cells[AddressBookMatcher.OneTouchNameCell].Trim(), expected.OneTouchName, StringComparison.Ordinal)
+            && string.Equals(row.Cells[AddressBookMatcher.HostCell].Trim(), expected.Host, StringComparison.Ordinal);
     }
 
     private static bool SameText(string? a, string? b)
@@ -597,7 +599,7 @@ public sealed class CanonAddressBookService
 
         // 종류 값(ACLS)을 편집 화면에서 읽는다.
         var classValue = (await _browser.GetValueAsync(CanonAddressBookEditSelectors.ClassField, ct))?.Trim();
-        if (!string.Equals(classValue, "7", StringComparison.Ordinal))
+        if (!string.Equals(classValue, CanonAddressBookEditSelectors.ClassFile, StringComparison.Ordinal))
         {
             return new EditorRead(RecipientKind.Unknown, $"편집 화면의 종류 값(ACLS={classValue ?? "읽지 못함"})이 파일(7)이 아닙니다.");
         }
@@ -650,7 +652,7 @@ public sealed class CanonAddressBookService
         }
 
         var classValue = (await _browser.GetValueAsync(CanonAddressBookEditSelectors.ClassField, ct))?.Trim();
-        if (!string.Equals(classValue, "2", StringComparison.Ordinal))
+        if (!string.Equals(classValue, CanonAddressBookEditSelectors.ClassEmail, StringComparison.Ordinal))
         {
             return new EditorRead(RecipientKind.Unknown, $"편집 화면의 종류 값(ACLS={classValue ?? "읽지 못함"})이 이메일(2)이 아닙니다.");
         }
@@ -664,7 +666,7 @@ public sealed class CanonAddressBookService
         {
             return new EditorRead(RecipientKind.Unknown, "이메일 편집 화면의 명칭이 처음 확인한 명칭과 다릅니다.");
         }
-        return new EditorRead(RecipientKind.Email, "이메일", emailName);
+        return new EditorRead(RecipientKind.Email, CanonAddressBookEditSelectors.EmailKind, emailName);
     }
 
     // 수신인 상세 화면 제목(" : "로 구분)에서 수신인 종류를 읽는다.
@@ -677,9 +679,9 @@ public sealed class CanonAddressBookService
             return (RecipientKind.Unknown, "상세 화면 제목을 읽지 못했습니다.");
         }
         var parts = title.Split(" : ").Select(p => p.Trim()).ToArray();
-        var fileSegments = parts.Count(p => string.Equals(p, "수신인 상세정보: 파일", StringComparison.Ordinal));
+        var fileSegments = parts.Count(p => string.Equals(p, CanonAddressBookEditSelectors.FileDetailTitle, StringComparison.Ordinal));
         // 파일이 아닌 다른 수신인 종류가 제목에 있는지 판별한다.
-        var otherKinds = CanonAddressBookEditSelectors.OtherKinds.Where(k => parts.Any(p => string.Equals(p, "수신인 상세정보: " + k, StringComparison.Ordinal))).ToArray();
+        var otherKinds = CanonAddressBookEditSelectors.OtherKinds.Where(k => parts.Any(p => string.Equals(p, CanonAddressBookEditSelectors.DetailTitlePrefix + k, StringComparison.Ordinal))).ToArray();
         if (fileSegments == 1 && otherKinds.Length == 0)
         {
             return (RecipientKind.File, null);
@@ -687,7 +689,7 @@ public sealed class CanonAddressBookService
         if (fileSegments == 0 && otherKinds.Length == 1)
         {
             // 이메일은 따로 확인한다. 그 외 종류는 파일이 아닌 것으로 본다.
-            return string.Equals(otherKinds[0], "이메일", StringComparison.Ordinal)
+            return string.Equals(otherKinds[0], CanonAddressBookEditSelectors.EmailKind, StringComparison.Ordinal)
                 ? (RecipientKind.Email, otherKinds[0])
                 : (RecipientKind.NotFile, otherKinds[0]);
         }
@@ -725,8 +727,8 @@ public sealed class CanonAddressBookService
 
             // 삭제 확인창 승인은 버튼 클릭 직전에만 허용하고, 클릭 후에는 남은 허용을 회수한다.
             var confirmed = false;
-            var allowNewDialog = false;
-            _browser.AllowNextConfirm("삭제해도 좋습니까?", DeleteConfirmLifetime);
+            var deleteApproved = false;
+            _browser.AllowNextConfirm(CanonRemoteUiSelectors.DeleteConfirmMessage, DeleteConfirmLifetime);
             try
             {
                 confirmed = await _browser.ClickAndWaitAsync(CanonRemoteUiSelectors.DeleteButton,
@@ -734,12 +736,12 @@ public sealed class CanonAddressBookService
             }
             finally
             {
-                allowNewDialog = _browser.RevokeConfirmPermit();
+                deleteApproved = _browser.RevokeConfirmPermit();
             }
-            if (!allowNewDialog)
+            if (!deleteApproved)
             {
                 throw new CanonAutomationException(_browser.DescribeFailure(
-                    $"삭제 확인창('{"삭제해도 좋습니까?"}')이 확인되지 않아 승인하지 않았습니다. 기존 항목은 삭제하지 않았습니다. 원터치 {found.Number} 상태를 확인하세요."));
+                    $"삭제 확인창('{CanonRemoteUiSelectors.DeleteConfirmMessage}')이 확인되지 않아 승인하지 않았습니다. 기존 항목은 삭제하지 않았습니다. 원터치 {found.Number} 상태를 확인하세요."));
             }
             _browser.TakeDialogMessage();
             // 삭제 후 같은 번호가 미등록이고 명칭·호스트가 남아 있지 않은지 확인한다.
@@ -804,7 +806,7 @@ public sealed class CanonAddressBookService
                 throw new CanonAutomationException($"저장 후 원터치 {number:000}이(가) 있는 목록 페이지를 확인하지 못했습니다. 결과를 확인하세요.");
             }
         });
-        await MeasureAsync("최종 확인", async () => await VerifySlotExactAsync(number, entry.Name, entry.OneTouchName, entry.HostUrl, ct));
+        await MeasureAsync("최종 확인", () => VerifySlotExactAsync(number, entry.Name, entry.OneTouchName, entry.HostUrl, ct));
     }
 
     // 등록 완료 확인: 명칭·원터치명·WebDAV 주소가 기대값과 같은지 칸별로 확인한다.
