@@ -160,10 +160,10 @@ public sealed class PendingAddressBookUpdater
             }
             targets = targets.Where(t => t.NewPcIp == live.Ip).ToList();
 
-            var prepared = await _checkScanServer(live.Ip, targets[0].NewUrl, ct);
-            if (prepared != null)
+            var scanServerProblem = await _checkScanServer(live.Ip, targets[0].NewUrl, ct);
+            if (scanServerProblem != null)
             {
-                _log($"[NETWORK] 새 IP({live.Ip})에서 스캔 서버(WebDAV)가 준비되지 않아 주소록 자동수정 보류: {prepared}");
+                _log($"[NETWORK] 새 IP({live.Ip})에서 스캔 서버(WebDAV)가 준비되지 않아 주소록 자동수정 보류: {scanServerProblem}");
                 retryLater = true;
                 return Finish();
             }
@@ -311,15 +311,15 @@ public sealed class PendingAddressBookUpdater
                 || !AddressBookMatcher.SameUrl(expectedHost, item.NewUrl))
                 return ManualReview(item, name, "편집 화면의 주소로 새 URL을 계산할 수 없습니다.");
 
-            var before = await session.SetHostAsync(expectedHost, ct);
-            if (before == null || before.Trim() != expectedHost)
+            var enteredHost = await session.SetHostAsync(expectedHost, ct);
+            if (enteredHost == null || enteredHost.Trim() != expectedHost)
                 return ManualReview(item, name, "호스트명 입력란에 새 주소가 정확히 입력되지 않았습니다. 저장하지 않았습니다.");
 
             // OFF로 바뀌었거나 PC IP가 바뀌었으면 저장 버튼을 누르지 않습니다.
-            var apply = _currentNetwork();
-            if (apply == null || apply.Ip != item.NewPcIp)
+            var networkBeforeSave = _currentNetwork();
+            if (networkBeforeSave == null || networkBeforeSave.Ip != item.NewPcIp)
             {
-                _log($"[NETWORK] 저장 직전 PC IP가 {item.NewPcIp} → {_currentNetwork()?.Ip ?? "없음"}(으)로 바뀌어 저장하지 않았습니다.");
+                _log($"[NETWORK] 저장 직전 PC IP가 {item.NewPcIp} → {networkBeforeSave?.Ip ?? "없음"}(으)로 바뀌어 저장하지 않았습니다.");
                 return (item, AddressBookUpdateOutcome.IpChanged);
             }
             if (!_enabled())
@@ -399,7 +399,7 @@ public sealed class PendingAddressBookUpdater
             Reachable = reachable,
             UpdateAttempts = attempts,
             LastAttemptAt = _now(),
-            FailureKind = exhausted ? PendingAddressBookFailureKind.ManualReview : default(PendingAddressBookFailureKind),
+            FailureKind = exhausted ? PendingAddressBookFailureKind.ManualReview : PendingAddressBookFailureKind.Retryable,
         }, AddressBookUpdateOutcome.RetryableFailure);
     }
 
