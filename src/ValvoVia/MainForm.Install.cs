@@ -614,7 +614,7 @@ public sealed partial class MainForm : Form
     private async Task UploadDiagnosticsAsync(string path, string reason, string? remoteUiUrl, string copierIp, IReadOnlyList<string> secrets, string failureStage = "수동 저장", string profile = "Unknown")
     {
         AppendLog("✓ 진단 자료 PC 저장 완료");
-        var config = DiagnosticsUploadService.LoadConfig(out var configError, null, null);
+        var config = DiagnosticsUploadService.LoadConfig(out var configError);
         if (config is null)
         {
             AppendLog(configError is null
@@ -623,7 +623,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        using var uploader = DiagnosticsUploadService.TryCreate(config, out var createError, null, true);
+        using var uploader = DiagnosticsUploadService.TryCreate(config, out var createError);
         DiagnosticsUploadResult result;
         if (uploader is null)
         {

@@ -23,13 +23,13 @@ public sealed class AppSettings
     public int Version { get; set; } = 1;
     public bool ServerConfigured { get; set; }
 
-    public string Folder { get; set; } = @"C:\Scan";
+    public string Folder { get; set; } = ScanSettings.DefaultFolder;
 
     public bool UseHttps { get; set; } = true;
 
-    public int Port { get; set; } = 443;
+    public int Port { get; set; } = ScanSettings.HttpsPort;
 
-    public string User { get; set; } = "canon";
+    public string User { get; set; } = ScanSettings.DefaultUser;
 
     public string? ProtectedPassword { get; set; }
 

@@ -20,7 +20,7 @@ public static class CanonDriverLocator
     /// </remarks>
     public static string? FindInstalled(WindowsPrintSnapshot snapshot, string driverName) =>
         snapshot.Drivers
-            .Where(d => string.Equals(d.Environment, "Windows x64", StringComparison.OrdinalIgnoreCase))
+            .Where(d => string.Equals(d.Environment, WindowsPrinterService.X64Environment, StringComparison.OrdinalIgnoreCase))
             .Select(d => d.Name)
             .FirstOrDefault(n => string.Equals(n, driverName, StringComparison.Ordinal));
 

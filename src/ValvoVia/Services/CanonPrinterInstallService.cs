@@ -16,17 +16,17 @@ public sealed class PrinterInstallException : Exception
 
 public sealed class CanonPrinterInstallService
 {
-    private const int RawPort = 9100;
-    private const int RemoteUiPort = 8000;
+    private const int RawPort = CanonPrinterInstallSettings.RawPort;
+    private const int RemoteUiPort = CanonPrinterInstallSettings.RemoteUiPort;
 
     /// <summary>
     /// TCP 연결 확인 시간 제한.
     /// </summary>
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(3);
 
-    private readonly Action<string> log;
+    private readonly Action<string> _log;
 
-    public CanonPrinterInstallService(Action<string> log) => this.log = log;
+    public CanonPrinterInstallService(Action<string> log) => _log = log;
 
     public async Task<PrinterInstallResult> InstallAsync(
         CanonPrinterInstallSettings settings, CancellationToken cancellationToken)
@@ -46,17 +46,17 @@ public sealed class CanonPrinterInstallService
         await CheckConnectionAsync(settings.PrinterIp, cancellationToken);
 
         // 2) 실제 Windows 큐와 포트 재검증
-        log("Windows 프린터 정보 확인");
+        _log("Windows 프린터 정보 확인");
         var snapshot = await WindowsPrinterService.GetSnapshotAsync(cancellationToken);
-        string driverName = "Canon Generic Plus UFR II";
+        string driverName = CanonPrinterInstallSettings.PreferredDriverName;
 
         IReadOnlyList<WindowsPrinterInfo> existing = FindExistingPrinters(snapshot, settings.PrinterIp);
         if (existing.Count > 0)
         {
-            log($"참고: 같은 IP의 기존 프린터 {existing.Count}개 (변경하지 않고 그대로 둡니다)");
+            _log($"참고: 같은 IP의 기존 프린터 {existing.Count}개 (변경하지 않고 그대로 둡니다)");
             foreach (var p in existing)
             {
-                log("  " + p.Name + " / " + p.PortName);
+                _log("  " + p.Name + " / " + p.PortName);
             }
         }
 
@@ -68,10 +68,10 @@ public sealed class CanonPrinterInstallService
         bool portCreatedNow = false;
         if (createPort)
         {
-            log($"TCP/IP 포트 생성: {portName} → {settings.PrinterIp}:{RawPort} (RAW, SNMP 사용 안 함)");
+            _log($"TCP/IP 포트 생성: {portName} → {settings.PrinterIp}:{RawPort} (RAW, SNMP 사용 안 함)");
             await TcpPrinterPortService.CreateRawPortAsync(portName, settings.PrinterIp, RawPort, cancellationToken);
             portCreatedNow = true; // 이번 시도에서만 롤백 대상이 된다
-            log("✓ TCP/IP 포트 생성 완료");
+            _log("✓ TCP/IP 포트 생성 완료");
         }
 
         // 5) 프린터 생성 (기존 큐는 건드리지 않음)
@@ -79,9 +79,9 @@ public sealed class CanonPrinterInstallService
         try
         {
             printerName = ResolvePrinterName(snapshot, settings);
-            log("Windows 프린터 생성: " + printerName);
+            _log("Windows 프린터 생성: " + printerName);
             await WindowsPrinterService.AddPrinterAsync(printerName, installedDriver, portName, cancellationToken);
-            log("✓ 새 프린터 추가 완료");
+            _log("✓ 새 프린터 추가 완료");
         }
         catch
         {
@@ -93,7 +93,7 @@ public sealed class CanonPrinterInstallService
         }
 
         // 6) 검증
-        log("설치 결과 검증");
+        _log("설치 결과 검증");
         await VerifyAsync(printerName, installedDriver, portName, settings.PrinterIp, cancellationToken);
 
         return new PrinterInstallResult(printerName, installedDriver, portName, settings.PrinterIp,
@@ -106,15 +106,15 @@ public sealed class CanonPrinterInstallService
     /// </summary>
     public async Task CheckConnectionAsync(string ip, CancellationToken cancellationToken)
     {
-        log($"복합기 연결 확인: {ip}:{RawPort}");
+        _log($"복합기 연결 확인: {ip}:{RawPort}");
         if (!await TcpPrinterPortService.CanConnectAsync(ip, RawPort, ConnectTimeout, cancellationToken))
         {
             throw new PrinterInstallException("복합기 RAW 9100 포트에 연결할 수 없습니다.");
         }
-        log("✓ RAW 9100 연결 확인");
+        _log("✓ RAW 9100 연결 확인");
 
         bool webUiOpen = await TcpPrinterPortService.CanConnectAsync(ip, RemoteUiPort, ConnectTimeout, cancellationToken);
-        log(webUiOpen
+        _log(webUiOpen
             ? $"참고: Remote UI {RemoteUiPort} 포트 응답"
             : $"참고: Remote UI {RemoteUiPort} 포트 응답 없음 (인쇄에는 영향 없음)");
     }
@@ -147,9 +147,9 @@ public sealed class CanonPrinterInstallService
         }
         if (candidate != baseName)
         {
-            log($"참고: '{baseName}' 이름이 이미 있어 '{candidate}'으로 설치합니다.");
+            _log($"참고: '{baseName}' 이름이 이미 있어 '{candidate}'으로 설치합니다.");
         }
-        log("✓ 프린터 이름 결정: " + candidate);
+        _log("✓ 프린터 이름 결정: " + candidate);
         return candidate;
     }
 
@@ -169,16 +169,16 @@ public sealed class CanonPrinterInstallService
                 throw new PrinterInstallException(
                     $"포트 이름 {sameName.Name}이(가) 다른 대상({target})을 가리키고 있어 중단합니다. 기존 포트는 변경하지 않습니다.");
             }
-            log("✓ 기존 RAW 포트 확인");
-            log("✓ 기존 포트 재사용: " + sameName.Name);
+            _log("✓ 기존 RAW 포트 확인");
+            _log("✓ 기존 포트 재사용: " + sameName.Name);
             return (sameName.Name, false);
         }
 
         var byIp = snapshot.Ports.FirstOrDefault(p => p.IsRawTo(ip, RawPort));
         if (byIp is not null)
         {
-            log("✓ 기존 RAW 포트 확인");
-            log("✓ 같은 IP의 기존 포트 재사용: " + byIp.Name);
+            _log("✓ 기존 RAW 포트 확인");
+            _log("✓ 같은 IP의 기존 포트 재사용: " + byIp.Name);
             return (byIp.Name, false);
         }
 
@@ -192,30 +192,30 @@ public sealed class CanonPrinterInstallService
     private async Task<(string Name, bool Installed)> EnsureDriverAsync(
         WindowsPrintSnapshot snapshot, string driverName, CancellationToken cancellationToken)
     {
-        log("Canon 프린터 드라이버 확인");
+        _log("Canon 프린터 드라이버 확인");
         string? installed = CanonDriverLocator.FindInstalled(snapshot, driverName);
         if (installed is not null)
         {
-            log("✓ 설치된 드라이버 재사용: " + installed);
+            _log("✓ 설치된 드라이버 재사용: " + installed);
             return (installed, false);
         }
 
         string packageFolder = CanonPrinterInstallSettings.DriverPackageFolder;
-        log("설치된 드라이버 없음 - 동봉 INF 확인: Driver\\CNLB0MA64.INF");
+        _log("설치된 드라이버 없음 - 동봉 INF 확인: " + CanonPrinterInstallSettings.BundledInfRelativePath);
         CanonInfPackage package = CanonDriverLocator.SelectPackage(packageFolder, driverName);
-        log($"✓ INF 확인: {Path.GetRelativePath(packageFolder, package.InfPath)} / {driverName} / {package.DriverVerText} / CAT·CAB 확인");
+        _log($"✓ INF 확인: {Path.GetRelativePath(packageFolder, package.InfPath)} / {driverName} / {package.DriverVerText} / CAT·CAB 확인");
 
-        log("Driver Store 등록 (pnputil)");
+        _log("Driver Store 등록 (pnputil)");
         bool rebootRecommended = await CanonDriverLocator.AddToDriverStoreAsync(package.InfPath, cancellationToken);
-        log(rebootRecommended ? "✓ Driver Store 등록 완료 (Windows가 재부팅을 권장합니다)" : "✓ Driver Store 등록 완료");
+        _log(rebootRecommended ? "✓ Driver Store 등록 완료 (Windows가 재부팅을 권장합니다)" : "✓ Driver Store 등록 완료");
 
-        log("프린터 드라이버 추가: " + driverName);
+        _log("프린터 드라이버 추가: " + driverName);
         await WindowsPrinterService.AddPrinterDriverAsync(driverName, cancellationToken);
 
         var refreshed = await WindowsPrinterService.GetSnapshotAsync(cancellationToken);
         string resultName = CanonDriverLocator.FindInstalled(refreshed, driverName)
             ?? throw new PrinterInstallException("Canon 프린터 드라이버를 찾을 수 없습니다.");
-        log("✓ 드라이버 설치 확인: " + resultName);
+        _log("✓ 드라이버 설치 확인: " + resultName);
         return (resultName, true);
     }
 
@@ -228,24 +228,24 @@ public sealed class CanonPrinterInstallService
 
         var printer = snapshot.FindPrinter(printerName)
                       ?? throw new PrinterInstallException("검증 실패: 프린터 큐 '" + printerName + "'이(가) 없습니다.");
-        log("✓ 프린터 큐 존재");
+        _log("✓ 프린터 큐 존재");
         if (!string.Equals(printer.DriverName, driverName, StringComparison.OrdinalIgnoreCase))
         {
             throw new PrinterInstallException("검증 실패: 드라이버가 다릅니다. (" + printer.DriverName + ")");
         }
-        log("✓ Driver Name 일치: " + printer.DriverName);
+        _log("✓ Driver Name 일치: " + printer.DriverName);
         if (!string.Equals(printer.PortName, portName, StringComparison.OrdinalIgnoreCase))
         {
             throw new PrinterInstallException("검증 실패: 포트가 다릅니다. (" + printer.PortName + ")");
         }
-        log("✓ Port Name 일치: " + printer.PortName);
+        _log("✓ Port Name 일치: " + printer.PortName);
 
         var port = snapshot.FindPort(portName);
         if (port is null || !port.IsRawTo(ip, RawPort))
         {
             throw new PrinterInstallException($"검증 실패: 포트 주소가 {ip}:{RawPort}(RAW)가 아닙니다.");
         }
-        log($"✓ Port IP 일치: {port.Host}:{port.PortNumber}");
+        _log($"✓ Port IP 일치: {port.Host}:{port.PortNumber}");
     }
 
     /// <summary>프린터 생성이 실패했을 때 이번에 만든 포트만 제거한다.</summary>
@@ -254,13 +254,13 @@ public sealed class CanonPrinterInstallService
         try
         {
             bool removed = await TcpPrinterPortService.RemoveIfUnusedAsync(portName, CancellationToken.None);
-            log(removed
+            _log(removed
                 ? "롤백: 이번에 만든 포트 " + portName + " 삭제"
                 : "롤백: 포트 " + portName + "은(는) 사용 중이거나 없어 남겨 둡니다.");
         }
         catch (Exception ex)
         {
-            log("롤백 실패: 포트 " + portName + " - " + ex.Message);
+            _log("롤백 실패: 포트 " + portName + " - " + ex.Message);
         }
     }
 }

@@ -8,7 +8,7 @@ public static class DesktopShortcutService
     public const string ShortcutName = "스캔폴더";
 
     public static string ShortcutPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "스캔폴더.lnk");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), ShortcutName + ".lnk");
 
     public static DesktopShortcutResult Ensure(string folder, out string? existingTarget)
     {

@@ -11,7 +11,7 @@ using ValvoVia.Automation;
 namespace ValvoVia.Services;
 
 /// <summary>
-/// 업로드 설정 파일(%LOCALAPPDATA%\DaesungCanonConnect\diagnostics-upload.json).
+/// 업로드 설정 파일(%LOCALAPPDATA%\ValvoVia\diagnostics-upload.json).
 /// key 는 공유형 앱이라 바이너리에 박지 않고, 관리자가 PC별로 입력해 Windows(DPAPI)로 보호한다.
 /// </summary>
 public sealed record DiagnosticsUploadConfig(string Endpoint, string KeyId, string ProtectedKey);
@@ -43,7 +43,7 @@ public sealed record DiagnosticsUploadResult(DiagnosticsUploadOutcome Outcome, s
 /// </summary>
 public sealed class DiagnosticsUploadService : IDisposable
 {
-    /// <summary>설정·키 저장소(%LOCALAPPDATA%\DaesungCanonConnect 아래).</summary>
+    /// <summary>설정·키 저장소(%LOCALAPPDATA%\ValvoVia 아래).</summary>
     public const string ConfigFileName = "diagnostics-upload.json";
 
     /// <summary>기본 업로드 주소.</summary>

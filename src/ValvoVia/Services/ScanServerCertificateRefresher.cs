@@ -4,7 +4,7 @@ namespace ValvoVia.Services;
 
 /// <summary>
 /// Ensures the embedded scan server can serve a newly resolved Windows IP over HTTPS before the
-/// copier's DNS/SFTP fields are updated to that IP. It performs at most one certificate renewal attempt.
+/// copier's address-book entry is updated to that IP. It performs at most one certificate renewal attempt.
 /// </summary>
 public sealed class ScanServerCertificateRefresher
 {
@@ -88,7 +88,7 @@ public sealed class ScanServerCertificateRefresher
     private string IpChanged()
     {
         LastIpChanged = true;
-        _log("[NETWORK] 인증서 갱신 중 PC IP가 다시 바뀌었습니다. 최신 PC IP 기준으로 다시 계획합니다.");
+        _log("[NETWORK] " + IpChangedReason);
         return IpChangedReason;
     }
 

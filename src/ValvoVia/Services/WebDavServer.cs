@@ -373,28 +373,28 @@ public sealed class WebDavServer : IAsyncDisposable
         var multistatus = new XElement(dav + "multistatus");
         var isDirectory = Directory.Exists(localPath) || PathsEqual(localPath, root);
         var selfHref = requestPath.EndsWith('/') || !isDirectory ? requestPath : requestPath + "/";
-        AddResponse(selfHref == "" ? "/scan/" : selfHref, localPath, isDirectory, ref multistatus);
+        AddResponse(selfHref == "" ? "/scan/" : selfHref, localPath, isDirectory, multistatus);
 
         var depth = context.Request.Headers["Depth"].ToString();
         if (isDirectory && depth != "0")
         {
             foreach (var directory in Directory.EnumerateDirectories(localPath))
             {
-                AddResponse(ToHref(root, directory, true, requestPath), directory, true, ref multistatus);
+                AddResponse(ToHref(root, directory, true, requestPath), directory, true, multistatus);
             }
             foreach (var file in Directory.EnumerateFiles(localPath))
             {
-                AddResponse(ToHref(root, file, false, requestPath), file, false, ref multistatus);
+                AddResponse(ToHref(root, file, false, requestPath), file, false, multistatus);
             }
         }
 
         var document = new XDocument(new XDeclaration("1.0", "utf-8", null), multistatus);
-        context.Response.StatusCode = 207;
+        context.Response.StatusCode = StatusCodes.Status207MultiStatus;
         context.Response.ContentType = "application/xml; charset=utf-8";
         await context.Response.WriteAsync(document.ToString(SaveOptions.DisableFormatting)).ConfigureAwait(false);
     }
 
-    private static void AddResponse(string href, string path, bool isDirectory, ref XElement multistatus)
+    private static void AddResponse(string href, string path, bool isDirectory, XElement multistatus)
     {
         var dav = (XNamespace)"DAV:";
         var prop = new XElement(dav + "prop",
