@@ -217,7 +217,7 @@ public sealed partial class MainForm : Form
         SetCheck(_folderStatus, "스캔 폴더 준비", _folderReady);
         if (firewallAttention)
         {
-            SetWarning(_firewallStatus, "Windows 방화벽 확인 필요");
+            SetWarning(_firewallStatus, ScanReadiness.FirewallWarning);
         }
         else
         {
