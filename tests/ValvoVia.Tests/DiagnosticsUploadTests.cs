@@ -50,9 +50,10 @@ public sealed class DiagnosticsUploadTests : IDisposable
     public void Body_redacts_passwords_known_secrets_and_session_tokens()
     {
         var body = Encoding.UTF8.GetString(DiagnosticsUploadService.BuildBody(
-            File.ReadAllText(Diagnostic()), "dom.json", Meta, ["7654321"], DateTimeOffset.Now));
+            File.ReadAllText(Diagnostic()), "dom.json", Meta, ["7654", "7654321"], DateTimeOffset.Now));
 
         Assert.DoesNotContain("7654321", body);
+        Assert.Contains("Admin pw [REDACTED] jsessionid", body);
         Assert.DoesNotContain("ABCDEF", body);
         Assert.Contains("\"value\":\"canon\"", body);
         Assert.Contains("\"schema\":\"dcc-diagnostics/1\"", body);

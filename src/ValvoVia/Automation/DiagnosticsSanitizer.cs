@@ -56,11 +56,11 @@ public static class DiagnosticsSanitizer
         return node;
     }
 
-    /// <summary>Redact a free-text body. Literal secret values first, then
-    /// labelled tokens.</summary>
+    /// <summary>Redact a free-text body. Literal secret values first (longest
+    /// first, so a secret inside another does not split it), then labelled tokens.</summary>
     public static string SanitizeText(string text, IReadOnlyList<string> secrets)
     {
-        foreach (var s in secrets) text = text.Replace(s, Redacted, StringComparison.Ordinal);
+        foreach (var s in secrets.OrderByDescending(s => s.Length)) text = text.Replace(s, Redacted, StringComparison.Ordinal);
         text = QueryToken.Replace(text, m => m.Groups[1].Value + "=" + Redacted);
         text = HeaderToken.Replace(text, m => m.Groups[1].Value + ": " + Redacted);
         text = PathSession.Replace(text, ";jsessionid=" + Redacted);
