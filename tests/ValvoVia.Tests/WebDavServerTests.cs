@@ -36,11 +36,15 @@ public sealed class WebDavServerTests : IDisposable
         Assert.Equal(207, (int)listing.StatusCode);
         Assert.Contains("/scan/scan%20001.pdf", await listing.Content.ReadAsStringAsync());
 
+        var percent = await client.PutAsync(root + "50%2550.pdf", new StringContent("%PDF-1.4"));
+        Assert.Equal(HttpStatusCode.Created, percent.StatusCode);
+        Assert.True(File.Exists(Path.Combine(_folder, "50%50.pdf")));
+
         using var wrong = Client("canon", "guess");
         Assert.Equal(HttpStatusCode.Unauthorized, (await wrong.PutAsync(root + "x.pdf", new StringContent("x"))).StatusCode);
         Assert.False(File.Exists(Path.Combine(_folder, "x.pdf")));
 
-        var climb = await client.PutAsync(root + "..%2F..%2Fescape.txt", new StringContent("x"));
+        var climb = await client.PutAsync(root + "..%5C..%5Cescape.txt", new StringContent("x"));
         Assert.Equal(HttpStatusCode.BadRequest, climb.StatusCode);
         Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(_folder)!, "escape.txt")));
     }

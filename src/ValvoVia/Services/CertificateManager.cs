@@ -116,7 +116,7 @@ public static class CertificateManager
         var pfx = temporary.Export(X509ContentType.Pfx, string.Empty);
         try
         {
-            return LoadWithKey(pfx);
+            return LoadWithKey(pfx, KeyFlags());
         }
         finally
         {
@@ -129,7 +129,8 @@ public static class CertificateManager
         var pfx = source.Export(X509ContentType.Pfx, string.Empty);
         try
         {
-            return LoadWithKey(pfx);
+            // 저장소의 인증서가 키를 이미 보관하므로 복제본의 키는 남기지 않는다(Dispose 때 지워짐).
+            return LoadWithKey(pfx, KeyFlags() & ~X509KeyStorageFlags.PersistKeySet);
         }
         finally
         {
@@ -137,9 +138,9 @@ public static class CertificateManager
         }
     }
 
-    private static X509Certificate2 LoadWithKey(byte[] pfx)
+    private static X509Certificate2 LoadWithKey(byte[] pfx, X509KeyStorageFlags flags)
     {
-        var certificate = new X509Certificate2(pfx, string.Empty, KeyFlags());
+        var certificate = new X509Certificate2(pfx, string.Empty, flags);
         // FriendlyName은 Windows 인증서 저장소에서만 설정할 수 있다(Unix에서는 지문 기록으로 찾는다).
         if (OperatingSystem.IsWindows()) certificate.FriendlyName = FriendlyName;
         return certificate;

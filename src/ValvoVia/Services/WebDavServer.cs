@@ -195,7 +195,7 @@ public sealed class WebDavServer : IAsyncDisposable
         context.Response.Headers["DAV"] = "1,2";
         context.Response.Headers["MS-Author-Via"] = "DAV";
 
-        var requestPath = Uri.UnescapeDataString(context.Request.Path.Value ?? "/");
+        var requestPath = context.Request.Path.Value ?? "/";
         var relative = NormalizeWebDavPath(requestPath);
         var localPath = SafeCombine(settings.Folder, relative);
         if (localPath is null)
